@@ -1,0 +1,20 @@
+using PATDataLink.CommunicationHandlers.EventArgsHandlers;
+using PATDataLink.CommunicationHandlers.ProcedureSettings;
+
+using PATDataLink.MessageFrames;
+using PATDataLink.MessageFrames.SendFrames;
+using PATDataLink.MessageFrames.ParserTables;
+
+using PATDataLink.Loggings;
+
+namespace PATDataLink.CommunicationHandlers.Procedures
+{
+    internal class RPEProcedure : ContinuousProcedure
+    {
+        public RPEProcedure(ISerialPort serialPort, RPESettings settings)
+            : base(serialPort, settings)
+        {
+            _settings = settings;
+        }
+    }
+}
