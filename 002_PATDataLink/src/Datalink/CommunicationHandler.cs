@@ -92,6 +92,12 @@ namespace PATDataLink.CommunicationHandlers
 			START_TEST_VALID = 0x0F
 		}
 
+		// The IEC value the meter reports while the IEC test still has steps to go; any other value ends the test
+		internal enum IEC
+		{
+			PATReadedFinish = 1
+		}
+
 		#endregion
 
 		#region Public Properties
@@ -198,6 +204,7 @@ namespace PATDataLink.CommunicationHandlers
 				_serialPort.PossibleTimeout = 4000;
 
 				_executingProcedure = new MeterModeProcedure(_serialPort, meterMode);
+				_executingProcedure.Completed += new EventHandler<ResultEventArgs>(ChangeMeterModeCompleted);
 				_executingProcedure.Completed += new EventHandler<ResultEventArgs>(InvokeProcedureCompleted);
 				_executingProcedure.StatusUpdate += new EventHandler<ResultEventArgs>(InvokeProcedureStatusUpdate);
 				_executingProcedure.ProcedureError += new EventHandler<ProcedureErrorEventArgs>(InvokeProcedureError);
@@ -291,6 +298,10 @@ namespace PATDataLink.CommunicationHandlers
 						_executingProcedure = new RCDProcedure(_serialPort, (RCDSettings)settings);
 						break;
 
+					case MeasurementType.RCDIEC:
+						_executingProcedure = new RCDIECProcedure(_serialPort, (RCDIECSettings)settings);
+						break;
+
 					default:
 						throw new Exception();
 				}
@@ -358,7 +369,7 @@ namespace PATDataLink.CommunicationHandlers
 				_serialPort.CRCInvalidAction = null;
 				_serialPort.PossibleTimeout = 4000;
 
-				_executingProcedure = new RCDProcedure(_serialPort, (RCDSettings)settings);
+				_executingProcedure = settings.MeasurementType == MeasurementType.RCDIEC ? (Procedure)new RCDIECProcedure(_serialPort, (RCDIECSettings)settings) : new RCDProcedure(_serialPort, (RCDSettings)settings);
 				_executingProcedure.Completed += new EventHandler<ResultEventArgs>(InvokeProcedureCompleted);
 				_executingProcedure.StatusUpdate += new EventHandler<ResultEventArgs>(InvokeProcedureStatusUpdate);
 				_executingProcedure.ProcedureError += new EventHandler<ProcedureErrorEventArgs>(InvokeProcedureError);

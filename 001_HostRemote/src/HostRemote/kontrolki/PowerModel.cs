@@ -11,6 +11,7 @@ namespace Pomocnicze
 		/// <summary>
 		/// Zawiera informacje o baterii
 		/// </summary>
+		[StructLayout(LayoutKind.Sequential)]
 		internal class SYSTEM_POWER_STATUS_EX2
 		{
 			public byte ACLineStatus;
@@ -36,6 +37,7 @@ namespace Pomocnicze
 		};
 		#endregion
 		#region SYSTEM_POWER_STATUS_EX
+		[StructLayout(LayoutKind.Sequential)]
 		internal class SYSTEM_POWER_STATUS_EX
 		{
 			public byte ACLineStatus;

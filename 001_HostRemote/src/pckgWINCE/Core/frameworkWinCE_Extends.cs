@@ -6,7 +6,7 @@ using System.Reflection;
 namespace Pomocnicze
 {
 	//klasa rozszerzajаcа obsЕ‚ugi WINCE.NET
-	class frameworkWinCE_Extends
+	public class frameworkWinCE_Extends
 	{
 		#region DEFINICJE
 		public enum ExitCode : int

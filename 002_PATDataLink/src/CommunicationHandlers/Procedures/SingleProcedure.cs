@@ -334,10 +334,10 @@ namespace PATDataLink.CommunicationHandlers.Procedures
             int statusErrorNumberValue = (int)GetResult(results, Parameter.Status_ErrorNumber).Value;
             int statusMeasurementTypeValue = (int)GetResult(results, Parameter.Status_MeasurementType).Value;
             int statusProcessStatusValue = (int)GetResult(results, Parameter.Status_ProcessStatus).Value;
-            if (statusErrorNumberValue != (int)CommunicationHandler.MeterInternalErrorType.NoInternalError &&
+            if (statusErrorNumberValue != (int)CommunicationHandler.MeterInternalErrorType.NoErrors &&
               statusMeasurementTypeValue == (int)_settings.MeasurementType)
             {
-              if (statusMeasurementTypeValue != (int)CommunicationHandler.MeasurementType.Chemical || 
+              if (statusMeasurementTypeValue != (int)CommunicationHandler.MeasurementType.RLN || 
                 (_settings.MeasurementType != CommunicationHandler.MeasurementType.RLN && _settings.MeasurementType != CommunicationHandler.MeasurementType.IEC))
               {
                 SetInternalMeterError((CommunicationHandler.MeterInternalErrorType)statusErrorNumberValue);
@@ -345,7 +345,7 @@ namespace PATDataLink.CommunicationHandlers.Procedures
 
               _procedureStage = ProcedureStage.CheckingStatusPeriodically;
             }
-            else if (statusMeasurementTypeValue == (int)CommunicationHandler.MeasurementType.NoMeasurement && statusProcessStatusValue < 14)
+            else if (statusMeasurementTypeValue == (int)CommunicationHandler.MeasurementType.MonitorMode && statusProcessStatusValue < 14)
             {
               SetMeterMonitorStatusError((CommunicationHandler.MeterMonitorStatus)statusProcessStatusValue);
               _procedureStage = ProcedureStage.Unknown;
@@ -407,7 +407,7 @@ namespace PATDataLink.CommunicationHandlers.Procedures
             int statusErrorValue = (int)GetResult(results, Parameter.Status_ErrorNumber).Value;
             int statusProcessValue = (int)GetResult(results, Parameter.Status_ProcessStatus).Value;
 
-            if (statusErrorValue != (int)CommunicationHandler.MeterInternalErrorType.NoInternalError)
+            if (statusErrorValue != (int)CommunicationHandler.MeterInternalErrorType.NoErrors)
             {
               if (!_wasMeasurementReadyNotificationSend)
               {
@@ -488,7 +488,7 @@ namespace PATDataLink.CommunicationHandlers.Procedures
             int statusProcessValue = (int)GetResult(results, Parameter.Status_ProcessStatus).Value;
 
             //Check for errors
-            if (statusErrorValue != (int)CommunicationHandler.MeterInternalErrorType.NoInternalError)
+            if (statusErrorValue != (int)CommunicationHandler.MeterInternalErrorType.NoErrors)
             {
               SetInternalMeterError((CommunicationHandler.MeterInternalErrorType)statusErrorValue);
               _procedureStage = ProcedureStage.CheckingStatusPeriodically;

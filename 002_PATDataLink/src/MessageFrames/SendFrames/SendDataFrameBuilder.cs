@@ -55,12 +55,12 @@ namespace PATDataLink.MessageFrames.SendFrames
                 {
                     commandByte |= 0x06;
                 }
-                else if (settings.Current == RPESettings.RPECurrent.SelectAndSet)
+                else if (settings.Current == RPESettings.RPECurrent.None)
                 {
                     throw new InvalidProcedureSettingsException();
                 }
             }
-            else if (settings.Method != RPESettings.RPEMethod.SelectAndSet)
+            else if (settings.Method != RPESettings.RPEMethod.None)
             {
                 if (settings.Current == RPESettings.RPECurrent.I10A)
                 {
@@ -70,7 +70,7 @@ namespace PATDataLink.MessageFrames.SendFrames
                 {
                     commandByte |= 0x06;
                 }
-                else if (settings.Current == RPESettings.RPECurrent.SelectAndSet)
+                else if (settings.Current == RPESettings.RPECurrent.None)
                 {
                     throw new InvalidProcedureSettingsException();
                 }
@@ -531,11 +531,11 @@ namespace PATDataLink.MessageFrames.SendFrames
 
 			if (settings.Type != RCDIECSettings.RCDIECType.None)
 			{
-				frame[3] = (byte)((int)settings.Type << 6);
+				frame[3] |= (byte)((int)settings.Type << 6);
 			}
 			else
 			{
-				frame[3] = (byte)(0);
+				frame[3] |= (byte)(0);
 			}
 
 			if (settings.Mode != RCDIECSettings.RCDIECMode.None)

@@ -1,13 +1,10 @@
 using System;
 
-using PATDataLink.Loggings;
-
 using PATDataLink.CommunicationHandlers.ProcedureSettings;
 using PATDataLink.CommunicationHandlers.EventArgsHandlers;
 
 using PATDataLink.MessageFrames;
 using PATDataLink.MessageFrames.SendFrames;
-using PATDataLink.MessageFrames.ParserTables;
 
 namespace PATDataLink.CommunicationHandlers.Procedures
 {

@@ -7,7 +7,6 @@ using PATDataLink.CommunicationHandlers.Exceptions;
 
 using PATDataLink.MessageFrames;
 using PATDataLink.MessageFrames.SendFrames;
-using PATDataLink.MessageFrames.ParserTables;
 
 namespace PATDataLink.CommunicationHandlers.Procedures
 {

@@ -3,9 +3,6 @@ using PATDataLink.CommunicationHandlers.ProcedureSettings;
 
 using PATDataLink.MessageFrames;
 using PATDataLink.MessageFrames.SendFrames;
-using PATDataLink.MessageFrames.ParserTables;
-
-using PATDataLink.Loggings;
 
 namespace PATDataLink.CommunicationHandlers.Procedures
 {

@@ -4,7 +4,6 @@ using System.Linq;
 using PATDataLink.CommunicationHandlers.ProcedureSettings;
 using MessageFrames = PATDataLink.MessageFrames;
 using PATDataLink.CommunicationHandlers.EventArgsHandlers;
-using PATDataLink.MessageFrames.DataFrames;
 using PATDataLink.MessageFrames.SendFrames;
 using System.Reflection;
 using System.Runtime.CompilerServices;
@@ -385,7 +384,7 @@ namespace PATDataLink.CommunicationHandlers.Procedures
                         int statusCurrentMeasurementType = (int)GetResult(statusResult, Parameter.Status_MeasurementType).Value;
                         int statusCurrentProcessStatus = (int)GetResult(statusResult, Parameter.Status_ProcessStatus).Value;
 
-                        if (statusErrorNumber != (int)CommunicationHandler.MeterInternalErrorType.None && statusCurrentMeasurementType == (int)_settings.MeasurementType)
+                        if (statusErrorNumber != (int)CommunicationHandler.MeterInternalErrorType.NoErrors && statusCurrentMeasurementType == (int)_settings.MeasurementType)
                         {
                             if(statusCurrentMeasurementType != 1 || 
                                 (_settings.MeasurementType != CommunicationHandler.MeasurementType.RLN &&
@@ -393,8 +392,8 @@ namespace PATDataLink.CommunicationHandlers.Procedures
                                     SetInternalMeterError((CommunicationHandler.MeterInternalErrorType)statusErrorNumber);
                             _procedureStage = ProcedureStage.CheckingStatusPeriodically;
                         }
-                        else if (statusCurrentMeasurementType == (int)CommunicationHandler.MeasurementType.Idle
-                            && statusCurrentProcessStatus < (int)CommunicationHandler.MeterMonitorStatus.ErrorOccured)
+                        else if (statusCurrentMeasurementType == (int)CommunicationHandler.MeasurementType.MonitorMode
+                            && statusCurrentProcessStatus < (int)CommunicationHandler.MeterMonitorStatus.START_TEST_VALID_LNSWAP)
                         {
                             SetMeterMonitorStatusError((CommunicationHandler.MeterMonitorStatus)statusCurrentProcessStatus);
                             _procedureStage = ProcedureStage.Unknown;
@@ -446,7 +445,7 @@ namespace PATDataLink.CommunicationHandlers.Procedures
                         int statusMeasurementState = (int)GetResult(statusResult, Parameter.Status_ProcessStatus).Value;
 
                         // If there are any errors trigger error.
-                        if (statusErrorNumber != (int)CommunicationHandler.MeterInternalErrorType.None)
+                        if (statusErrorNumber != (int)CommunicationHandler.MeterInternalErrorType.NoErrors)
                         {
                             if (!_wasMeasurementReadyNotificationSend)
                             {
@@ -462,7 +461,7 @@ namespace PATDataLink.CommunicationHandlers.Procedures
                         }
 
                         // If there are no error and measurement state is correct, prepare measurement.
-                        if (statusMeasurementState == (int)CommunicationHandler.ProcessStatus.ProcessStop && _triggerMeasurementStart && _forcePrepareMeasurementCommand == false)
+                        if (statusMeasurementState == (int)MeterProcessStatus.FUNC_READY && _triggerMeasurementStart && _forcePrepareMeasurementCommand == false)
                         {
                             _triggerMeasurementStart = false;
                             if (_isAborting)
@@ -477,7 +476,7 @@ namespace PATDataLink.CommunicationHandlers.Procedures
                                 TriggerProcedureStage(300);
                             }
                         }
-                        else if (statusMeasurementState == (int)CommunicationHandler.ProcessStatus.ProcessStop && !_wasMeasurementReadyNotificationSend)
+                        else if (statusMeasurementState == (int)MeterProcessStatus.FUNC_READY && !_wasMeasurementReadyNotificationSend)
                         {
                             _wasMeasurementReadyNotificationSend = true;
                             TriggerErrorStatusUpdate(new ProcedureErrorEventArgs(ProcedureErrorEventArgs.ProcedureErrorType.NoErrors));
@@ -535,7 +534,7 @@ namespace PATDataLink.CommunicationHandlers.Procedures
                         bool statusIsNewDataAvailable = (bool)GetResult(statusResult, Parameter.Status_IsNewMeasurementAvailable).Value;
                         int statusMeasurementState = (int)GetResult(statusResult, Parameter.Status_ProcessStatus).Value;
 
-                        if (statusErrorNumber != (int)CommunicationHandler.MeterInternalErrorType.None)
+                        if (statusErrorNumber != (int)CommunicationHandler.MeterInternalErrorType.NoErrors)
                         {
                             SetInternalMeterError((CommunicationHandler.MeterInternalErrorType)statusErrorNumber);
                             _procedureStage = ProcedureStage.CheckingStatusPeriodically;

@@ -86,6 +86,7 @@ namespace PATDataLink.CommunicationHandlers.Procedures
         protected static SendFrameHandler _readMeasurementFrameHandler;
         protected static ReceivedMessageParser _parser;
         protected SendFrameHandler _frameHandler;
+        protected SendFrameHandler _prepareMeasurementFrameHandler;
 
 
         protected CommunicationHandler.MeasurementType _measurementType = CommunicationHandler.MeasurementType.Unknown;

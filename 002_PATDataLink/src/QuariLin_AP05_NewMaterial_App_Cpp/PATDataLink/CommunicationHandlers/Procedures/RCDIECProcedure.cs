@@ -241,7 +241,7 @@ namespace PATDataLink.CommunicationHandlers.Procedures
 
                     if (_parser.IsMeasurementResponse(measurementResponse))
                     {
-                        if (_settings.Mode == RCDIECSettings.RCDMode.UbRe_IEC_60364_Mode)
+                        if (_settings.Mode == RCDIECSettings.RCDIECMode.UbRe)
                         {
                             results = _parser.ParseUbReIECMeasurementResponse(measurementResponse);
                             HandleUbReMeasurementResponse(results);
@@ -258,7 +258,7 @@ namespace PATDataLink.CommunicationHandlers.Procedures
 
         private void HandleStatusResponse(List<Result> responses)
         {
-            int statusError = (int)GetResult(responses, Parameter.RCD_StatusError).Value;
+            int statusError = (int)GetResult(responses, Parameter.RCDIEC_StatusError).Value;
             if (statusError != (int)UbReRCDIECError.NoErrors)
             {
                 if (_rcdTimeoutTimer != null)
@@ -276,7 +276,7 @@ namespace PATDataLink.CommunicationHandlers.Procedures
                     return;
                 }
 
-                if (_settings.Mode == RCDIECSettings.RCDMode.UbRe_IEC_60364_Mode)
+                if (_settings.Mode == RCDIECSettings.RCDIECMode.UbRe)
                     SetRCDStatusError((UbReRCDIECError)statusError);
                 else
                     SetRCDStatusError((IaTaRCDIECError)statusError);
@@ -486,7 +486,7 @@ namespace PATDataLink.CommunicationHandlers.Procedures
                     }
                     if (_isAborting)
                     {
-                        if (_settings.Mode != RCDIECSettings.RCDMode.UbRe_IEC_60364_Mode)
+                        if (_settings.Mode != RCDIECSettings.RCDIECMode.UbRe)
                         {
                             _procedureStage = ProcedureStage.LeavingMeasurementModeInitiated;
                             goto case ProcedureStage.LeavingMeasurementModeInitiated;
@@ -567,7 +567,7 @@ namespace PATDataLink.CommunicationHandlers.Procedures
                     _isRetransmitting = false;
                     _procedureStage = ProcedureStage.Unknown;
                     _isProcedureInProgress = false;
-                    if (_isJumpStarting && _settings.Mode != RCDIECSettings.RCDMode.UbRe_IEC_60364_Mode)
+                    if (_isJumpStarting && _settings.Mode != RCDIECSettings.RCDIECMode.UbRe)
                     {
                         _procedureStage = ProcedureStage.LeavingMeasurementModeInitiated;
                         TriggerProcedureStage(300);
@@ -577,7 +577,7 @@ namespace PATDataLink.CommunicationHandlers.Procedures
                     return;
                 }
 
-                if (_isJumpStarting && _settings.Mode != RCDIECSettings.RCDMode.UbRe_IEC_60364_Mode)
+                if (_isJumpStarting && _settings.Mode != RCDIECSettings.RCDIECMode.UbRe)
                 {
                     _procedureStage = ProcedureStage.LeavingMeasurementModeInitiated;
                     TriggerProcedureStage(300);
@@ -687,7 +687,7 @@ namespace PATDataLink.CommunicationHandlers.Procedures
                         int processStatus = (int)GetResult(results, Parameter.Status_ProcessStatus).Value;
                         bool isNewMeasurementAvailable = (bool)GetResult(results, Parameter.Status_IsNewMeasurementAvailable).Value;
 
-                        if (measurementType != 10 && _isProcedurePrepared)
+                        if (measurementType != (int)CommunicationHandler.MeasurementType.RCDIEC && _isProcedurePrepared)
                         {
                             _retransmissionCounter = 0;
                             //wrong measurement mode, abort procedure,
@@ -846,7 +846,7 @@ namespace PATDataLink.CommunicationHandlers.Procedures
                     {
                         _procedureStage = ProcedureStage.RetrievingAdditionalErrorInformationFinished;
                         RCDParser parser = new RCDParser(); ProcedureErrorEventArgs.ProcedureErrorType initError = parser.ParseRCDIECInitError(e.Data);
-                        if (initError == ProcedureErrorEventArgs.ProcedureErrorType.RCD_CheckError0_NoErrors)
+                        if (initError == ProcedureErrorEventArgs.ProcedureErrorType.RCDIEC_CheckError0_NoErrors)
                         {
                             SetProcedureError(ProcedureErrorEventArgs.ProcedureErrorType.NoErrors);
                             if (_triggerMeasurementStart)

@@ -2,9 +2,8 @@ using System;
 
 using System.Windows.Forms;
 
-using PATDataLink.Protocol;
 using PATDataLink.MessageFrames;
-using PATDataLink.MessageFrames.ReceiveFrames;
+using PATDataLink.MessageFrames.ReceivedFrames;
 using PATDataLink.MessageFrames.SendFrames;
 using PATDataLink.CommunicationHandlers.EventArgsHandlers;
 

@@ -1,6 +1,6 @@
 using System.Windows.Forms;
 
-using PATDataLink.MessageFrames.ReceiveFrames;
+using PATDataLink.MessageFrames.ReceivedFrames;
 using PATDataLink.MessageFrames.SendFrames;
 using PATDataLink.CommunicationHandlers.ProcedureSettings;
 using PATDataLink.CommunicationHandlers.EventArgsHandlers;

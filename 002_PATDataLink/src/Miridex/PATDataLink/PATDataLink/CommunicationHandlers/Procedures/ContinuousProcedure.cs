@@ -5,7 +5,7 @@ using PATDataLink.CommunicationHandlers.ProcedureSettings;
 using PATDataLink.MessageFrames;
 using PATDataLink.MessageFrames.SendFrames;
 using CommunicationHandler = PATDataLink.CommunicationHandlers;
-using PATDataLink.MessageFrames.ReceiveFrames;
+using PATDataLink.MessageFrames.ReceivedFrames;
 
 namespace PATDataLink.CommunicationHandlers.Procedures
 {
@@ -449,12 +449,12 @@ namespace PATDataLink.CommunicationHandlers.Procedures
                         int meterStatusMeasurementType = (int)GetResult(parameters, Parameter.Status_MeasurementType).Value;
                         int statusProcessStatus = (int)GetResult(parameters, Parameter.Status_ProcessStatus).Value;
 
-                        if (statusErrorNumber != (int)CommunicationHandler.MeterInternalErrorType.NoError && meterStatusMeasurementType == (int)_settings.MeasurementType)
+                        if (statusErrorNumber != (int)CommunicationHandler.MeterInternalErrorType.NoErrors && meterStatusMeasurementType == (int)_settings.MeasurementType)
                         {
                             SetInternalMeterError((CommunicationHandler.MeterInternalErrorType)statusErrorNumber);
                             _procedureStage = ProcedureStage.CheckingStatusPeriodically;
                         }
-                        else if (meterStatusMeasurementType == (int)MeasurementTypes.MeasurementType.NONE && statusProcessStatus < (int)CommunicationHandler.MeterMonitorStatus.NotReadyTimeout)
+                        else if (meterStatusMeasurementType == (int)CommunicationHandler.MeasurementType.MonitorMode && statusProcessStatus < (int)CommunicationHandler.MeterMonitorStatus.START_TEST_VALID_LNSWAP)
                         {
                             SetMeterMonitorStatusError((CommunicationHandler.MeterMonitorStatus)statusProcessStatus);
                             _procedureStage = ProcedureStage.Unknown;
@@ -521,7 +521,7 @@ namespace PATDataLink.CommunicationHandlers.Procedures
                         int statusErrorNumber = (int)GetResult(parameters, Parameter.Status_ErrorNumber).Value;
                         int statusProcessStatus = (int)GetResult(parameters, Parameter.Status_ProcessStatus).Value;
 
-                        if (statusErrorNumber != (int)CommunicationHandler.MeterInternalErrorType.NoError)
+                        if (statusErrorNumber != (int)CommunicationHandler.MeterInternalErrorType.NoErrors)
                         {
                             if (!_wasMeasurementReadyNotificationSend)
                             {
@@ -535,7 +535,7 @@ namespace PATDataLink.CommunicationHandlers.Procedures
 
                             TriggerProcedureStage(400);
                         }
-                        else if (statusProcessStatus == (int)CommunicationHandler.MeterStatus.ReadyTimeout && _triggerMeasurementStart && !_forcePrepareMeasurementCommand)
+                        else if (statusProcessStatus == (int)MeterProcessStatus.FUNC_READY && _triggerMeasurementStart && !_forcePrepareMeasurementCommand)
                         {
                             _triggerMeasurementStart = false;
 
@@ -552,7 +552,7 @@ namespace PATDataLink.CommunicationHandlers.Procedures
                                 TriggerProcedureStage(400);
                             }
                         }
-                        else if (statusProcessStatus == (int)CommunicationHandler.MeterStatus.ReadyTimeout && !_wasMeasurementReadyNotificationSend)
+                        else if (statusProcessStatus == (int)MeterProcessStatus.FUNC_READY && !_wasMeasurementReadyNotificationSend)
                         {
                             _wasMeasurementReadyNotificationSend = true;                           
                             TriggerErrorStatusUpdate(new ProcedureErrorEventArgs(ProcedureErrorEventArgs.ProcedureErrorType.NoErrors));
@@ -611,7 +611,7 @@ namespace PATDataLink.CommunicationHandlers.Procedures
                         List<Result> parameters = _parser.Parse(StaticResultEventArgs.StaticResultType.Status, e);
                         int statusErrorNumber = (int)GetResult(parameters, Parameter.Status_ErrorNumber).Value;
                         int statusProcessStatus = (int)GetResult(parameters, Parameter.Status_ProcessStatus).Value;
-                        if (statusErrorNumber != (int)CommunicationHandler.MeterInternalErrorType.NoError)
+                        if (statusErrorNumber != (int)CommunicationHandler.MeterInternalErrorType.NoErrors)
                         {
                             _isProcedureStarted = false;
                             _isFunctionStatusStarted = false;
@@ -629,7 +629,7 @@ namespace PATDataLink.CommunicationHandlers.Procedures
                             _procedureStage = ProcedureStage.CheckingStatusPeriodically;
                             TriggerProcedureStage(500);
                         }
-                        else if (_isProcedureStarted && statusProcessStatus != (int)CommunicationHandler.MeterMonitorStatus.MeasurementInProgress && statusProcessStatus != (int)CommunicationHandler.MeterMonitorStatus.MeasurementFinished)
+                        else if (_isProcedureStarted && statusProcessStatus != (int)MeterProcessStatus.FUNC_STARTED && statusProcessStatus != (int)MeterProcessStatus.FUNC_STARTING)
                         {
                             _isFunctionStatusStarted = false;
 
@@ -647,7 +647,7 @@ namespace PATDataLink.CommunicationHandlers.Procedures
                             _isProcedureStarted = false;
                             TriggerProcedureStage(400);
                         }
-                        else if (statusProcessStatus == (int)CommunicationHandler.MeterMonitorStatus.MeasurementInProgress)
+                        else if (statusProcessStatus == (int)MeterProcessStatus.FUNC_STARTED)
                         {
                             _isFunctionStatusStarted = true;
 
@@ -732,18 +732,18 @@ namespace PATDataLink.CommunicationHandlers.Procedures
                         int statusErrorNumber = (int)GetResult(parameters, Parameter.Status_ErrorNumber).Value;
                         int statusProcessStatus = (int)GetResult(parameters, Parameter.Status_ProcessStatus).Value;
                         int statusMeasurementType = (int)GetResult(parameters, Parameter.Status_MeasurementType).Value;
-                        if (statusErrorNumber != (int)CommunicationHandler.MeterInternalErrorType.NoError)
+                        if (statusErrorNumber != (int)CommunicationHandler.MeterInternalErrorType.NoErrors)
                         {
                             SetInternalMeterError((CommunicationHandler.MeterInternalErrorType)statusErrorNumber);
                         }
-                        else if (statusMeasurementType == (int)MeasurementTypes.MeasurementType.NONE)
+                        else if (statusMeasurementType == (int)CommunicationHandler.MeasurementType.MonitorMode)
                         {
                             _procedureStage = ProcedureStage.LeavingMeasurementModeFinished;
 
                             SetProcedureError(ProcedureErrorEventArgs.ProcedureErrorType.NoErrors);
                             TriggerProcedureStage(0);
                         }
-                        else if (statusProcessStatus != (int)CommunicationHandler.MeterMonitorStatus.MeasurementInProgress && statusProcessStatus != (int)CommunicationHandler.MeterMonitorStatus.ReadyTimeout)
+                        else if (statusProcessStatus != (int)MeterProcessStatus.FUNC_STARTED && statusProcessStatus != (int)MeterProcessStatus.FUNC_READY)
                         {
                             _procedureStage = ProcedureStage.LeavingMeasurementModeFinished;
 

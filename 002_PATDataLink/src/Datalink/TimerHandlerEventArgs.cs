@@ -1,0 +1,14 @@
+using System;
+
+namespace PATDataLink.CommunicationHandlers
+{
+	internal class TimerHandlerEventArgs : EventArgs
+	{
+		public int CurrentTime { get; private set; }
+
+		public TimerHandlerEventArgs(int currentTime)
+		{
+			CurrentTime = currentTime;
+		}
+	}
+}

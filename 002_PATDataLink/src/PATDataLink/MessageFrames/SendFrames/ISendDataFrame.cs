@@ -1,0 +1,9 @@
+namespace PATDataLink.MessageFrames.SendFrames
+{
+    internal interface ISendDataFrame
+    {
+        int Length { get; }
+
+        byte[] Data { get; }
+    }
+}

@@ -1,0 +1,65 @@
+using System;
+
+using PATDataLink.MessageFrames;
+using PATDataLink.MessageFrames.SendFrames;
+using PATDataLink.CommunicationHandlers.EventArgsHandlers;
+
+namespace PATDataLink.CommunicationHandlers.Procedures
+{
+    internal class VersionProcedure : Procedure
+    {
+        /// <summary>
+        /// Occurs when a procedure is completed
+        /// </summary>
+        public override event EventHandler<ResultEventArgs> Completed;
+
+        public override event EventHandler<ProcedureErrorEventArgs> ProcedureError;
+
+        private bool _isRetransmitting;
+
+        // Constructor
+        internal VersionProcedure(ISerialPort serialPort)
+            : base(serialPort, CommunicationHandler.MeasurementType.Unknown)
+        {
+            _frameHandler = new SendFrameHandler(FrameType.Version);
+            SendDataFrameBuilder dataFrameBuilder = new SendDataFrameBuilder();
+            _frameHandler.DataFrame = dataFrameBuilder.VersionFrame();
+        }
+
+        public override void Start()
+        {
+            _isRetransmitting = false;
+            _serialPort.DataFrameReceived += new EventHandler<PATSerialPortFrameEventArgs>(OnSerialPortDataFrameReceived);
+            _serialPort.SendMessageFrame(_frameHandler);
+        }
+
+        protected override void OnSerialPortDataFrameReceived(object sender, PATSerialPortFrameEventArgs e)
+        {
+            StaticResultEventArgs resultEventArgs = new StaticResultEventArgs(StaticResultEventArgs.StaticResultType.Version);
+
+            if (_parser.IsNotAcknowledge(e.Data))
+            {
+                if (_isRetransmitting)
+                {
+                    if (ProcedureError != null)
+                        ProcedureError(this, new ProcedureErrorEventArgs(ProcedureErrorEventArgs.ProcedureErrorType.ProcedureNotRecognized));
+                }
+                else
+                {
+                    _isRetransmitting = true;
+                    _serialPort.SendMessageFrame(_frameHandler);
+                    return;
+                }
+            }
+            else
+            {
+                resultEventArgs.Parameters = _parser.Parse(StaticResultEventArgs.StaticResultType.Version, e);
+
+                if (Completed != null)
+                    Completed(this, resultEventArgs);
+            }
+
+            _serialPort.DataFrameReceived -= new EventHandler<PATSerialPortFrameEventArgs>(OnSerialPortDataFrameReceived);
+        }
+    }
+}
