@@ -6,8 +6,9 @@
  * status, clock and firmware image. What it measures comes from the READINGS file, one line per name, the numbers
  * in the order and units of PROTOCOL.md: MONITOR, RLN, RPE, RISO, ISUB, IPE, IDELTA, IT, S, HV (floats), IEC (one
  * line per step: IEC, UIEC, ULN, step, delay ms), RCD and RCDIEC (RE, Ia, Ta; inf for EE EE), VERSION (23 chars),
- * CALIBRATION (YYYY-MM-DD hh:mm:ss), ERROR (status error nibble) and MONITORSTATUS (process status in monitor mode).
- * A request with an unknown command, a wrong length or a wrong CRC gets a NACK.
+ * CALIBRATION (YYYY-MM-DD hh:mm:ss), ERROR (status error nibble), STOPERROR (the error nibble from a stop on),
+ * MONITORSTATUS (process status in monitor mode) and NACK (the command letters that it refuses). A measurement
+ * without a line reports no new data. A request with an unknown command, a wrong length or a wrong CRC gets a NACK.
  */
 #define _GNU_SOURCE
 #include <fcntl.h>
@@ -183,6 +184,10 @@ static void answer(unsigned char *req)
 	struct tm tm = { 0 };
 	time_t now;
 
+	if (reading("NACK", 0) && strchr(reading("NACK", 0) + 1, req[0])) {
+		reply('!');
+		return;
+	}
 	switch (req[0]) {
 	case 's':
 		send_status();
@@ -227,7 +232,7 @@ static void answer(unsigned char *req)
 			return;
 		}
 		pstatus = 7;
-		newdata = 1;
+		newdata = reading(iec ? "IEC" : names[type], 0) != NULL;
 		step = 0;
 		if (type >= 10) {
 			reply(0x06);
@@ -241,6 +246,8 @@ static void answer(unsigned char *req)
 	case 'h':
 		pstatus = 9;
 		newdata = 0;
+		if (reading("STOPERROR", 0))
+			error = atoi(reading("STOPERROR", 0)) & 0x0f;
 		break;
 	case 'x':
 		if (req[1] > 3) {

@@ -177,6 +177,19 @@ namespace Tests
         }
 
         [Fact]
+        public void RLNWithoutNewDataGivesUpAndKeepsCheckingStatus()
+        {
+            using (Meter meter = new Meter("VERSION PAT80012345612300010001\n"))
+            {
+                meter.Handler.PrepareMeasurement(new RLNSettings());
+                meter.Handler.StartMeasurement();
+                Assert.Equal(ErrorType.NoResultsAvailable, meter.Error());
+                meter.Freeze();
+                Assert.Equal(ErrorType.ComError_MeterIsNotResponding, meter.Error());
+            }
+        }
+
+        [Fact]
         public void IECReportsEachStepThenCompletes()
         {
             using (Meter meter = new Meter(Readings))
@@ -214,6 +227,33 @@ namespace Tests
                 {
                     Assert.Equal(float.Parse(pairs[i + 1], CultureInfo.InvariantCulture), Meter.Value(e, (Parameter)Enum.Parse(typeof(Parameter), pairs[i])));
                 }
+            }
+        }
+
+        [Fact]
+        public void ContinuousWithoutNewDataStopsAndCompletesEmpty()
+        {
+            using (Meter meter = new Meter(""))
+            {
+                meter.Handler.PrepareMeasurement(Continuous(CommunicationHandler.MeasurementType.RPE, 1));
+                meter.Handler.StartMeasurement();
+                Assert.Equal(ErrorType.NoResultsAvailable, meter.Error());
+                Assert.Empty(meter.Completed().Parameters);
+            }
+        }
+
+        [Theory]
+        [InlineData(CommunicationHandler.MeasurementType.RLN, "NACK h\n", ErrorType.MeasurementCouldNotBeProperlyFinsihed)]
+        [InlineData(CommunicationHandler.MeasurementType.RPE, "NACK h\n", ErrorType.MeasurementCouldNotBeProperlyFinsihed)]
+        [InlineData(CommunicationHandler.MeasurementType.RPE, "STOPERROR 3\n", ErrorType.InternalError_Fuse16AIsDamaged)]
+        public void FaultAtStopStillCompletes(CommunicationHandler.MeasurementType type, string fault, ErrorType error)
+        {
+            using (Meter meter = new Meter(Readings + fault))
+            {
+                meter.Handler.PrepareMeasurement(type == CommunicationHandler.MeasurementType.RLN ? new RLNSettings() : Continuous(type, 1));
+                meter.Handler.StartMeasurement();
+                Assert.Equal(error, meter.Error());
+                Assert.NotEmpty(meter.Completed().Parameters);
             }
         }
 

@@ -853,8 +853,11 @@ namespace PATDataLink.CommunicationHandlers
 
 					_executingProcedure.Dispose();
 					_executingProcedure = null;
+					if (e.Cancel)
+					{
+						_parent.Close();
+					}
 				}
-				_parent.Close();
 			}
 			catch (Exception exception)
 			{

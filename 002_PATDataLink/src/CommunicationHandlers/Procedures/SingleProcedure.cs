@@ -99,6 +99,7 @@ namespace PATDataLink.CommunicationHandlers.Procedures
       catch (Exception)
       {
         Dispose();
+        _isDisposing = false;
         _isProcedureInProgress = false;
         SetProcedureError(ProcedureErrorEventArgs.ProcedureErrorType.MeasurementParametersCouldNotBeSet);
       }
@@ -250,7 +251,10 @@ namespace PATDataLink.CommunicationHandlers.Procedures
 
             if (_statusCheckCounter > 50 && _statusError == ProcedureErrorEventArgs.ProcedureErrorType.NoErrors)
             {
+              _procedureStage = ProcedureStage.CheckingStatusPeriodically;
               SetProcedureError(ProcedureErrorEventArgs.ProcedureErrorType.NoResultsAvailable);
+              _isProcedureStarted = false;
+              TriggerProcedureStage(400);
             }
             else
             {
@@ -550,6 +554,8 @@ namespace PATDataLink.CommunicationHandlers.Procedures
             {
               _isRetransmitting = false;
               SetProcedureError(ProcedureErrorEventArgs.ProcedureErrorType.MeasurementCouldNotBeProperlyFinsihed);
+              _procedureStage = ProcedureStage.EndingMeasurementFinished;
+              TriggerProcedureStage(500);
             }
             else
             {

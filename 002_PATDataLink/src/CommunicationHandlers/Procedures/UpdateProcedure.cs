@@ -124,6 +124,7 @@ namespace PATDataLink.CommunicationHandlers.Procedures {
             _packagesCounter = 0;
             _currentProgress = 0;
             _isProcedureStarted = true;
+            _procedureStage = ProcedureStage.Unknown;
 
             // File validation
             if ((File.Exists(_updateConfig.InfoFilePath) == false) || (File.Exists(_updateConfig.HexFilePath) == false))
@@ -133,6 +134,10 @@ namespace PATDataLink.CommunicationHandlers.Procedures {
             }
 
             FileStream infoFileStream = new FileStream(_updateConfig.InfoFilePath, FileMode.Open);
+            if (_hexFileStream != null)
+            {
+                _hexFileStream.Close();
+            }
             _hexFileStream = new FileStream(_updateConfig.HexFilePath, FileMode.Open);
             if ((infoFileStream.Length != 19)
                 || (_hexFileStream.Length != 127488))
@@ -156,6 +161,7 @@ namespace PATDataLink.CommunicationHandlers.Procedures {
 
             // File validated, start communication
             // Attempt to establish a connection to the meter
+            _serialPort.DataFrameReceived -= OnSerialPortDataFrameReceived;
             _serialPort.DataFrameReceived += OnSerialPortDataFrameReceived;
             TriggerProcedureStage(100);
         }

@@ -128,6 +128,7 @@ namespace PATDataLink.CommunicationHandlers.Procedures
             catch (Exception)
             {
                 Dispose();
+                _isDisposing = false;
                 _isProcedureInProgress = false;
                 SetProcedureError(ProcedureErrorEventArgs.ProcedureErrorType.MeasurementParametersCouldNotBeSet);
             }
@@ -604,6 +605,8 @@ namespace PATDataLink.CommunicationHandlers.Procedures
                         {
                             _isRetransmitting = false;
                             SetProcedureError(ProcedureErrorEventArgs.ProcedureErrorType.MeasurementCouldNotBeProperlyFinsihed);
+                            _procedureStage = ProcedureStage.EndingMeasurementFinished;
+                            TriggerProcedureStage(500);
                         }
                         else
                         {

@@ -121,6 +121,7 @@ namespace PATDataLink.CommunicationHandlers.Procedures
             catch (Exception)
             {
                 Dispose();
+                _isDisposing = false;
                 _isProcedureInProgress = false;
                 SetProcedureError(ProcedureErrorEventArgs.ProcedureErrorType.MeasurementParametersCouldNotBeSet);
             }
@@ -330,6 +331,7 @@ namespace PATDataLink.CommunicationHandlers.Procedures
                         if (_statusCheckCounter > 50 && _statusError == ProcedureErrorEventArgs.ProcedureErrorType.NoErrors)
                         {
                             SetProcedureError(ProcedureErrorEventArgs.ProcedureErrorType.NoResultsAvailable);
+                            goto case ProcedureStage.CheckingDataAvailabilityFinished;
                         }
                         else
                         {
@@ -716,6 +718,7 @@ namespace PATDataLink.CommunicationHandlers.Procedures
                             _isRetransmitting = false;
 
                             SetProcedureError(ProcedureErrorEventArgs.ProcedureErrorType.MeasurementCouldNotBeProperlyFinsihed);
+                            _procedureStage = ProcedureStage.LeavingMeasurementModeFinished;
                         }
                         else
                         {
@@ -735,6 +738,7 @@ namespace PATDataLink.CommunicationHandlers.Procedures
                         if (statusErrorNumber != (int)CommunicationHandler.MeterInternalErrorType.NoErrors)
                         {
                             SetInternalMeterError((CommunicationHandler.MeterInternalErrorType)statusErrorNumber);
+                            TriggerProcedureStage(200);
                         }
                         else if (statusMeasurementType == (int)CommunicationHandler.MeasurementType.MonitorMode)
                         {
