@@ -184,7 +184,7 @@ static void answer(unsigned char *req)
 	struct tm tm = { 0 };
 	time_t now;
 
-	if (reading("NACK", 0) && strchr(reading("NACK", 0) + 1, req[0])) {
+	if (reading("NACK", 0) && strchr(reading("NACK", 0), req[0])) {
 		reply('!');
 		return;
 	}
