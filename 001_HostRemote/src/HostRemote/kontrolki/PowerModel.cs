@@ -56,7 +56,7 @@ namespace Pomocnicze
 		#endregion
 		#region BKL_SETTINGS_INFO
 		/// <summary>
-		/// Ujemna jasnosc podСЂS wyЕ›wietlacza chroni wyЕ›wietlacz przed nadmiernД… ciemnoЕ›ciД…
+		/// Ujemna jasnosc podświetlenia wyświetlacza chroni wyświetlacz przed nadmierną ciemnością
 		/// Info z BSP_ADS7843.cpp FocalTech FT3506, BSP spec doc, 3/26/2008
 		/// 0 to black, 1000 to max brightness			
 		/// Firmware has a light brightness safe guard mechanism that does not let you switch 
@@ -77,7 +77,7 @@ namespace Pomocnicze
 
 		#region VARS
         /// <summary>
-        /// Wymuszenie trybu baterii - lepsze podejЕ›cie
+        /// Wymuszenie trybu baterii - lepsze podejście
         /// </summary>
         internal static bool Lock_AC_as_OFF = false;
         internal static byte lastBatteryPercent = 100;
@@ -194,7 +194,7 @@ namespace Pomocnicze
 		}
 
 		/// <summary>
-		/// Ustawienie jasnoЕ›ci podЕ›wietlenia wyЕ›wietlacza
+		/// Ustawienie jasności podświetlenia wyświetlacza
 		/// </summary>
 		/// <param name="batteryEnable"></param>
 		public static void setBackLightOptions(bool batteryEnable)
@@ -202,7 +202,7 @@ namespace Pomocnicze
 			IntPtr hDev=System.IntPtr.Zero;
 			try
 			{
-				//Baklight ~BKL1: nie dziaЕ‚a na nowych pp70, pp90
+				//Baklight ~BKL1: nie działa na nowych pp70, pp90
 				hDev = CreateFile("BKL1:", GENERIC_READ | GENERIC_WRITE, 0, IntPtr.Zero, OPEN_EXISTING, FILE_ATTRIBUTE_NORMAL, IntPtr.Zero);
 				if (hDev == (IntPtr)INVALID_HANDLE_VALUE) return;
 
@@ -235,7 +235,7 @@ namespace Pomocnicze
 		}
 
         /// <summary>
-		/// MiД™kki reset urzД…dzenia
+		/// Miękki reset urządzenia
 		/// </summary>
 		public static void ResetSystem()
 		{
@@ -244,8 +244,8 @@ namespace Pomocnicze
             SetSystemPowerState(null, 8388608, 0);
         }
 
-        //Wyciszenie ekranu i przejЕ›cie w tryb usypiania komputera
-		//Po prostu przejЕ›cie komputera w tryb hibernacji
+        //Wyciszenie ekranu i przejście w tryb usypiania komputera
+		//Po prostu przejście komputera w tryb hibernacji
 		public static void SystemOff(){
             SetSystemPowerState(null, (int)PowerState.POWER_STATE_SUSPEND, 0);
 		}
@@ -300,7 +300,7 @@ namespace Pomocnicze
 		
 		private static int CTL_CODE(int DeviceType,int func,int Method,int Access){ return (((DeviceType) << 16) | ((Access) << 14) | ((func) << 2) | (Method));}
 		/// <summary>
-		/// Wlaczenie / wЕ‚aczenie wЕ›wietlacza - sterownik nie dostilowany
+		/// Wlaczenie / właczenie wświetlacza - sterownik nie dostilowany
 		/// </summary>
 		public static void DisplayEnable(PMC_POWER_STATE enable)
 		{
@@ -338,7 +338,7 @@ namespace Pomocnicze
 			}
 		}
 		/// <summary>
-		/// Wlaczenie / wyЕ‚aczenie panelu dotykowego - sterownik nie dostilowany
+		/// Wlaczenie / wyłaczenie panelu dotykowego - sterownik nie dostilowany
 		/// </summary>
 		public static void TouchEnable(PMC_POWER_STATE enable)
 		{
@@ -377,7 +377,7 @@ namespace Pomocnicze
 		}
 
 		/// <summary>
-		/// Wlaczenie / wЕ‚aczenie wЕ›wietlacza - sterownik nie dostilowany
+		/// Wlaczenie / właczenie wświetlacza - sterownik nie dostilowany
 		/// </summary>
 		public static void DisplayAndTouchEnable(PMC_POWER_STATE enable)
 		{

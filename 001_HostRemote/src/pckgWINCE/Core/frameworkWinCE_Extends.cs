@@ -5,27 +5,27 @@ using System.Reflection;
 
 namespace Pomocnicze
 {
-	//klasa rozszerzajаcа obsЕ‚ugi WINCE.NET
+	//klasa rozszerzająca obsługi WINCE.NET
 	public class frameworkWinCE_Extends
 	{
 		#region DEFINICJE
 		public enum ExitCode : int
 		{
             /// <summary>
-            /// KРѕd powrotno oznacza, Р¶e nie udaЕ‚o siД™ wyЕ›wietliД‡ porzД...dnego kodu
+            /// Kod powrotno oznacza, że nie udało się wyświetlić porządnego kodu
             /// </summary>
             Error = -1,
             /// <summary>
-			/// ZamkniД™cie serwisu bez dodatkowych parametrow - tylko zamyka serwis i wczytuje ponownie start databid
-			/// Serwis wykorzystujD…cy powyЕјsze powinien byД‡ uruchamiany poprzez watchdog !
+			/// Zamknięcie serwisu bez dodatkowych parametrow - tylko zamyka serwis i wczytuje ponownie start databid
+			/// Serwis wykorzystujący powyższe powinien być uruchamiany poprzez watchdog !
 			/// </summary>
 			SerwisClose = 0,
 			/// <summary>
-			/// PodЕ‚Д…czenie do komputera
+			/// Podłączenie do komputera
 			/// </summary>
 			ConnectToPC = 1,
 			/// <summary>
-			/// WyЕ‚Д…czenie zasilania
+			/// Wyłączenie zasilania
 			/// </summary>
 			PowerOff,
 			/// <summary>
@@ -33,11 +33,11 @@ namespace Pomocnicze
 			/// </summary>
 			UpdateNeed,
 			/// <summary>
-			/// RozЕ‚Д…czenie do komputera
+			/// Rozłączenie do komputera
 			/// </summary>
 			Close,
             /// <summary>
-            /// Wymuszenie miДЌkkiego reset
+            /// Wymuszenie miękkiego reset
             /// </summary>
             Reset
 		}
@@ -99,7 +99,7 @@ namespace Pomocnicze
 
 		#region EXITPARAMETERS
 		/// <summary>
-		/// Serializacja parametrГіw do watchdoga
+		/// Serializacja parametrów do watchdoga
 		/// </summary>
 		/// <param name="dane"></param>
 		internal static void SerializeExitParameter(ExitStruc dane)
@@ -132,7 +132,7 @@ namespace Pomocnicze
             }
 		}
 		/// <summary>
-		/// Deserializacja parametrГіw watchogga
+		/// Deserializacja parametrów watchogga
 		/// </summary>
 		internal static ExitStruc DeserializeExitParameter()
 		{
@@ -149,7 +149,7 @@ namespace Pomocnicze
 			}
 			catch
 			{
-				//pliku moЕјe nie byД‡ - oczywistoЕ›Д‡!
+				//pliku może nie być - oczywistość!
 			}
 			finally
 			{

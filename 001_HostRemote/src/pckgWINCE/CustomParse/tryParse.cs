@@ -3,14 +3,14 @@ using System;
 namespace Pomocnicze
 {
     /// <summary>
-    /// Klasa ukЕ‚adajД…ca metody czД™sto wywoЕ‚ywane, wykorzystujД…ce uniwersalne parsowanie wartoЕ›ci w tekЕ›cie
+    /// Klasa układająca metody często wywoływane, wykorzystujące uniwersalne parsowanie wartości w tekście
     /// </summary>
     class tryParse
     {
         //konwersja wartosci
         #region --KONWERSJA / WARTOSCI--
         /// <summary>
-        /// Zwraca NaN jeЕјeli nie konwersja wartosci na float nie powiedzie siД™
+        /// Zwraca NaN jeżeli nie konwersja wartosci na float nie powiedzie się
         /// </summary>
         /// <param name="text"></param>
         /// <returns></returns>
@@ -26,7 +26,7 @@ namespace Pomocnicze
             return float.NaN;
         }
         /// <summary>
-        /// Zwraca defaultValue, jeЕјeli nie konwersja wartosci na float nie powiedzie siД™
+        /// Zwraca defaultValue, jeżeli nie konwersja wartosci na float nie powiedzie się
         /// </summary>
         /// <param name="text"></param>
         /// <returns></returns>
@@ -43,7 +43,7 @@ namespace Pomocnicze
         }
 
         /// <summary>
-        /// Zwraca NaN jeЕјeli nie konwersja wartosci na float nie powiedzie siД™
+        /// Zwraca NaN jeżeli nie konwersja wartosci na float nie powiedzie się
         /// </summary>
         /// <param name="text"></param>
         /// <returns></returns>
@@ -60,7 +60,7 @@ namespace Pomocnicze
         }
 
         /// <summary>
-        /// Zwraca null jeЕјeli nie konwersja wartosci na decimal nie powiedzie siД™
+        /// Zwraca null jeżeli nie konwersja wartosci na decimal nie powiedzie się
         /// </summary>
         /// <param name="text"></param>
         /// <returns></returns>
@@ -77,7 +77,7 @@ namespace Pomocnicze
         }
 
         /// <summary>
-        /// Zwraca defaultValue, jeЕјeli nie konwersja wartosci na decimal nie powiedzie siД™
+        /// Zwraca defaultValue, jeżeli nie konwersja wartosci na decimal nie powiedzie się
         /// </summary>
         /// <param name="text"></param>
         /// <returns></returns>
@@ -94,7 +94,7 @@ namespace Pomocnicze
         }
 
         /// <summary>
-        /// Zwraca null jeЕјeli nie konwersja wartosci na decimal nie powiedzie siД™
+        /// Zwraca null jeżeli nie konwersja wartosci na decimal nie powiedzie się
         /// </summary>
         /// <param name="text"></param>
         /// <returns></returns>
@@ -111,7 +111,7 @@ namespace Pomocnicze
         }
 
         /// <summary>
-        /// Zwraca null jeЕјeli nie konwersja wartosci na datetime nie powiedzie siД™
+        /// Zwraca null jeżeli nie konwersja wartosci na datetime nie powiedzie się
         /// </summary>
         /// <param name="text"></param>
         /// <returns></returns>
@@ -128,7 +128,7 @@ namespace Pomocnicze
         }
 
         /// <summary>
-        /// Zwraca 0 jeЕјeli nie mozliwe jest przekonwertowanie tekstu typu int do int
+        /// Zwraca 0 jeżeli nie mozliwe jest przekonwertowanie tekstu typu int do int
         /// </summary>
         /// <param name="text"></param>
         /// <returns></returns>
@@ -145,8 +145,8 @@ namespace Pomocnicze
         }
 
         /// <summary>
-        /// Zwraca lub defaultValue jeЕјeli nie mozliwe jest przekonwertowanie tekstu typu int do int
-        /// jeЕјeli defaultValue nie zostanie dopisane zostanie wtedy 0
+        /// Zwraca lub defaultValue jeżeli nie mozliwe jest przekonwertowanie tekstu typu int do int
+        /// jeżeli defaultValue nie zostanie dopisane zostanie wtedy 0
         /// </summary>
         /// <param name="text"></param>
         /// <returns></returns>
@@ -163,7 +163,7 @@ namespace Pomocnicze
         }
 
         /// <summary>
-        /// Zwraca 0 jeЕјeli nie mozliwe jest przekonwertowanie tekstu typu long do long
+        /// Zwraca 0 jeżeli nie mozliwe jest przekonwertowanie tekstu typu long do long
         /// </summary>
         /// <param name="text"></param>
         /// <returns></returns>
@@ -180,7 +180,7 @@ namespace Pomocnicze
         }
 
         /// <summary>
-        /// Zwraca lub defaultValue jeЕјeli nie mozliwe jest przekonwertowanie tekstu typu long do long
+        /// Zwraca lub defaultValue jeżeli nie mozliwe jest przekonwertowanie tekstu typu long do long
         /// </summary>
         /// <param name="text"></param>
         /// <returns></returns>
