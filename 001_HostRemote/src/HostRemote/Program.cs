@@ -60,9 +60,9 @@ namespace Pomocnicze
 		/// <summary>
 		/// Zadania urzadzenia (PowerModel, watchdog); null dla innych
 		/// </summary>
-		private static Action DeviceJob(string[] a)
+		private static Action DeviceJob(string[] args)
 		{
-			switch (a[0])
+			switch (args[0])
 			{
 				case "battery":
 					return () =>
@@ -73,16 +73,16 @@ namespace Pomocnicze
 						Console.WriteLine("ACConnect = " + acConnect + "\nBatteryPercent = " + batteryPercent + "\nDC_Enable = " + PowerModel.DC_Enable);
 					};
 				case "backlight":
-					bool batteryEnable = Parse<PowerModel.PMC_POWER_STATE>(a[1]) == PowerModel.PMC_POWER_STATE.on;
+					bool batteryEnable = Parse<PowerModel.PMC_POWER_STATE>(args[1]) == PowerModel.PMC_POWER_STATE.on;
 					return () => PowerModel.setBackLightOptions(batteryEnable);
 				case "display":
-					PowerModel.PMC_POWER_STATE display = Parse<PowerModel.PMC_POWER_STATE>(a[1]);
+					PowerModel.PMC_POWER_STATE display = Parse<PowerModel.PMC_POWER_STATE>(args[1]);
 					return () => PowerModel.DisplayEnable(display);
 				case "touch":
-					PowerModel.PMC_POWER_STATE touch = Parse<PowerModel.PMC_POWER_STATE>(a[1]);
+					PowerModel.PMC_POWER_STATE touch = Parse<PowerModel.PMC_POWER_STATE>(args[1]);
 					return () => PowerModel.TouchEnable(touch);
 				case "displaytouch":
-					PowerModel.PMC_POWER_STATE displayTouch = Parse<PowerModel.PMC_POWER_STATE>(a[1]);
+					PowerModel.PMC_POWER_STATE displayTouch = Parse<PowerModel.PMC_POWER_STATE>(args[1]);
 					return () => PowerModel.DisplayAndTouchEnable(displayTouch);
 				case "off":
 					return PowerModel.SystemOff;
@@ -90,7 +90,7 @@ namespace Pomocnicze
 					return PowerModel.ResetSystem;
 				case "exit":
 					frameworkWinCE_Extends.ExitStruc exit = new frameworkWinCE_Extends.ExitStruc();
-					exit.exitCode = Parse<frameworkWinCE_Extends.ExitCode>(a[1]);
+					exit.exitCode = Parse<frameworkWinCE_Extends.ExitCode>(args[1]);
 					return () =>
 					{
 						frameworkWinCE_Extends.SerializeExitParameter(exit);
@@ -103,9 +103,9 @@ namespace Pomocnicze
 		/// <summary>
 		/// Zadania miernika (CommunicationHandler); null dla innych
 		/// </summary>
-		private static Action<CommunicationHandler> MeterJob(string[] a)
+		private static Action<CommunicationHandler> MeterJob(string[] args)
 		{
-			switch (a[0])
+			switch (args[0])
 			{
 				case "version":
 					return h => h.StartRequestVersionProcedure();
@@ -114,19 +114,19 @@ namespace Pomocnicze
 				case "datetime":
 					return h => h.StartGetDateTimeProcedure();
 				case "setdatetime":
-					DateTime dateTime = tryParse.toDateTime(string.Join(" ", a, 1, a.Length - 1)).Value;
+					DateTime dateTime = tryParse.toDateTime(string.Join(" ", args, 1, args.Length - 1)).Value;
 					return h => h.StartSetDateTimeProcedure(dateTime);
 				case "calibration":
 					return h => h.StartGetCalibrationDateTimeProcedure();
 				case "mode":
-					CommunicationHandler.MeterMode mode = Parse<CommunicationHandler.MeterMode>(a[1]);
+					CommunicationHandler.MeterMode mode = Parse<CommunicationHandler.MeterMode>(args[1]);
 					return h => h.ChangeMeterModeProcedure(mode);
 				case "stop":
 					return h => h.StartStopMeasurementProcedure();
 				case "monitor":
 					return h => h.StartMonitorProcedure();
 				case "measure":
-					MeasurementSettings settings = Settings(a);
+					MeasurementSettings settings = Settings(args);
 					if (settings is RCDSettings || settings is RCDIECSettings)
 						return h => h.StartMeasurement(settings);
 					return h =>
@@ -136,18 +136,18 @@ namespace Pomocnicze
 					};
 				case "update":
 					UpdateConfig updateConfig = new UpdateConfig();
-					updateConfig.InfoFilePath = a[1];
-					updateConfig.HexFilePath = a[2];
+					updateConfig.InfoFilePath = args[1];
+					updateConfig.HexFilePath = args[2];
 					return h => h.StartUpdateProcedure(updateConfig);
 				case "firmware":
-					string infoFile = a[1];
+					string infoFile = args[1];
 					return h =>
 					{
 						Print(h.ParseFirmwareInformationFile(infoFile));
 						Close();
 					};
 				case "adapter":
-					byte[] bytes = Array.ConvertAll(string.Join(" ", a, 1, a.Length - 1).Split(' '), b => Convert.ToByte(b, 16));
+					byte[] bytes = Array.ConvertAll(string.Join(" ", args, 1, args.Length - 1).Split(' '), b => Convert.ToByte(b, 16));
 					return h => h.StartPCAdapterProcedure(bytes);
 			}
 			return null;
@@ -156,14 +156,14 @@ namespace Pomocnicze
 		/// <summary>
 		/// Ustawienia pomiaru: measure MeasurementType [Property=Value ...]
 		/// </summary>
-		private static MeasurementSettings Settings(string[] a)
+		private static MeasurementSettings Settings(string[] args)
 		{
-			CommunicationHandler.MeasurementType type = Parse<CommunicationHandler.MeasurementType>(a[1]);
+			CommunicationHandler.MeasurementType type = Parse<CommunicationHandler.MeasurementType>(args[1]);
 			string name = type == CommunicationHandler.MeasurementType.HV ? "HVTest" : type == CommunicationHandler.MeasurementType.S ? "POWER" : type.ToString();
 			MeasurementSettings settings = (MeasurementSettings)Activator.CreateInstance(Type.GetType("PATDataLink.CommunicationHandlers.ProcedureSettings." + name + "Settings, PATDataLink"));
-			for (int i = 2; i < a.Length; i++)
+			for (int i = 2; i < args.Length; i++)
 			{
-				string[] property = a[i].Split('=');
+				string[] property = args[i].Split('=');
 				PropertyInfo info = settings.GetType().GetProperty(property[0]);
 				info.SetValue(settings, info.PropertyType.IsEnum ? Enum.Parse(info.PropertyType, property[1]) : info.PropertyType == typeof(int) ? tryParse.toInt(property[1]) : info.PropertyType == typeof(float) ? tryParse.toFloat(property[1]) : (object)tryParse.toBool(property[1]));
 			}

@@ -241,7 +241,7 @@ namespace Pomocnicze
 		{
             System.Threading.Thread.Sleep(4000);
             if (!DC_Enable) SystemOff();
-            SetSystemPowerState(null, 8388608, 0);
+            SetSystemPowerState(null, (int)PowerState.POWER_STATE_RESET, 0);
         }
 
         //Wyciszenie ekranu i przejście w tryb usypiania komputera
@@ -289,7 +289,7 @@ namespace Pomocnicze
 		private const int FILE_ANY_ACCESS = 0;
 		private const int FILE_ATTRIBUTE_NORMAL = 0x80;
 
-		private const uint OPEN_EXISTING = (uint)3;
+		private const uint OPEN_EXISTING = 3;
 		private const uint GENERIC_READ = 0x80000000;
 		private const uint GENERIC_WRITE = 0x40000000;
 		private const int INVALID_HANDLE_VALUE = -1;
@@ -393,16 +393,16 @@ namespace Pomocnicze
 				int dwIoControlCode = CTL_CODE(FILE_DEVICE_UNKNOWN, IOCTL_PMC_SETDEVICEPOWER, METHOD_BUFFERED, FILE_ANY_ACCESS);
 				unsafe
 				{
-					PMC_DEV_INFO pmServiceT = new PMC_DEV_INFO();
-					pmServiceT.dev = PMC_DEV.dev_lcd;
-					pmServiceT.power_state = enable;
-					PMC_DEV_INFO pmServiceL = new PMC_DEV_INFO();
-					pmServiceL.dev = PMC_DEV.dev_touch;
-					pmServiceL.power_state = enable;
+					PMC_DEV_INFO pmServiceLcd = new PMC_DEV_INFO();
+					pmServiceLcd.dev = PMC_DEV.dev_lcd;
+					pmServiceLcd.power_state = enable;
+					PMC_DEV_INFO pmServiceTouch = new PMC_DEV_INFO();
+					pmServiceTouch.dev = PMC_DEV.dev_touch;
+					pmServiceTouch.power_state = enable;
 
 					Int32 BytesReturned = 0;
-					DeviceIoControl(hDev,dwIoControlCode, new IntPtr((void*)&pmServiceL), sizeof(PMC_DEV_INFO), null, sizeof(Int32), ref BytesReturned, IntPtr.Zero);
-					DeviceIoControl(hDev,dwIoControlCode, new IntPtr((void*)&pmServiceT), sizeof(PMC_DEV_INFO), null, sizeof(Int32), ref BytesReturned, IntPtr.Zero);
+					DeviceIoControl(hDev,dwIoControlCode, new IntPtr((void*)&pmServiceTouch), sizeof(PMC_DEV_INFO), null, sizeof(Int32), ref BytesReturned, IntPtr.Zero);
+					DeviceIoControl(hDev,dwIoControlCode, new IntPtr((void*)&pmServiceLcd), sizeof(PMC_DEV_INFO), null, sizeof(Int32), ref BytesReturned, IntPtr.Zero);
 				}
 			}
 			catch (Exception Ex)
