@@ -700,7 +700,6 @@ namespace PATDataLink.CommunicationHandlers
 				_serialPort.PossibleTimeout = 4000;
 
 				_executingProcedure = new ExternalAdapterProcedure(_serialPort);
-				SendDataFrameBuilder builder = new SendDataFrameBuilder();
 				((ExternalAdapterProcedure)_executingProcedure).Frame = new CommandFrame(bytesToSend);
 				_executingProcedure.Completed += new EventHandler<ResultEventArgs>(InvokeProcedureCompleted);
 				_executingProcedure.StatusUpdate += new EventHandler<ResultEventArgs>(InvokeProcedureStatusUpdate);

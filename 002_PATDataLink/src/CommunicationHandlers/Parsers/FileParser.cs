@@ -10,7 +10,6 @@ using PATDataLink;
 using PATDataLink.CommunicationHandlers;
 using PATDataLink.MessageFrames;
 using PATDataLink.MessageFrames.ReceivedFrames;
-using PATDataLink.CommunicationHandlers.EventArgsHandlers;
 
 namespace PATDataLink.CommunicationHandlers.Parsers
 {

@@ -600,15 +600,15 @@ namespace PATDataLink.CommunicationHandlers.Parsers
         {
             List<Result> results = new List<Result>();
 
-            byte mask1 = 0xF0;
-            byte mask2 = 0x0F;
+            byte tensMask = 0xF0;
+            byte unitsMask = 0x0F;
 
-            int OctYY = 10*((data[0] & mask1) >> 4) + (data[0] & mask2) + 2000;
-            int OctMM = 10*((data[1] & mask1) >> 4) + (data[1] & mask2);
-            int OctDD = 10*((data[2] & mask1) >> 4) + (data[2] & mask2);
-            int OctHR = 10*((data[3] & mask1) >> 4) + (data[3] & mask2);
-            int OctMN = 10*((data[4] & mask1) >> 4) + (data[4] & mask2);
-            int OctSS = 10*((data[5] & mask1) >> 4) + (data[5] & mask2);
+            int OctYY = 10*((data[0] & tensMask) >> 4) + (data[0] & unitsMask) + 2000;
+            int OctMM = 10*((data[1] & tensMask) >> 4) + (data[1] & unitsMask);
+            int OctDD = 10*((data[2] & tensMask) >> 4) + (data[2] & unitsMask);
+            int OctHR = 10*((data[3] & tensMask) >> 4) + (data[3] & unitsMask);
+            int OctMN = 10*((data[4] & tensMask) >> 4) + (data[4] & unitsMask);
+            int OctSS = 10*((data[5] & tensMask) >> 4) + (data[5] & unitsMask);
 
             try
             {
