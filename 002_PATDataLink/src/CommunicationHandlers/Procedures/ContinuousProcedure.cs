@@ -4,7 +4,6 @@ using PATDataLink.CommunicationHandlers.EventArgsHandlers;
 using PATDataLink.CommunicationHandlers.ProcedureSettings;
 using PATDataLink.MessageFrames;
 using PATDataLink.MessageFrames.SendFrames;
-using CommunicationHandler = PATDataLink.CommunicationHandlers;
 using PATDataLink.MessageFrames.ReceivedFrames;
 
 namespace PATDataLink.CommunicationHandlers.Procedures

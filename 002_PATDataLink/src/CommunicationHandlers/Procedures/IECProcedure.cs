@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using PATDataLink.CommunicationHandlers.ProcedureSettings;
-using MessageFrames = PATDataLink.MessageFrames;
 using PATDataLink.CommunicationHandlers.EventArgsHandlers;
 using PATDataLink.MessageFrames.SendFrames;
 using System.Reflection;
@@ -218,7 +217,6 @@ namespace PATDataLink.CommunicationHandlers.Procedures
                 return;
             }
 
-            SendDataFrameBuilder frameBuilder = new SendDataFrameBuilder();
             switch (_procedureStage)
             {
                 // Wait for some data and check procedure status.
@@ -387,7 +385,7 @@ namespace PATDataLink.CommunicationHandlers.Procedures
 
                         if (statusErrorNumber != (int)CommunicationHandler.MeterInternalErrorType.NoErrors && statusCurrentMeasurementType == (int)_settings.MeasurementType)
                         {
-                            if(statusCurrentMeasurementType != 1 || 
+                            if(statusCurrentMeasurementType != (int)CommunicationHandler.MeasurementType.RLN || 
                                 (_settings.MeasurementType != CommunicationHandler.MeasurementType.RLN &&
                                 _settings.MeasurementType != CommunicationHandler.MeasurementType.IEC))
                                     SetInternalMeterError((CommunicationHandler.MeterInternalErrorType)statusErrorNumber);

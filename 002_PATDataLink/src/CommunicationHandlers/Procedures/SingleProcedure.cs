@@ -71,12 +71,9 @@ namespace PATDataLink.CommunicationHandlers.Procedures
       {
         _settings = settings;
         SendDataFrameBuilder sendDataFrameBuilder = new SendDataFrameBuilder();
-        string methodNameString = "Prepare" + settings.MeasurementType + "MeasurementFrame";
-        MethodInfo m = sendDataFrameBuilder.GetType().GetMethod(methodNameString, BindingFlags.Instance | BindingFlags.Public);
-        object[] methodParams = new object[1];
-        methodParams[0] = settings;
+        MethodInfo prepareFrameMethod = sendDataFrameBuilder.GetType().GetMethod("Prepare" + settings.MeasurementType + "MeasurementFrame", BindingFlags.Instance | BindingFlags.Public);
         _prepareMeasurementFrameHandler = new SendFrameHandler(FrameType.PrepareMeasurement);
-        _prepareMeasurementFrameHandler.DataFrame = (ISendDataFrame)m.Invoke(sendDataFrameBuilder, methodParams);
+        _prepareMeasurementFrameHandler.DataFrame = (ISendDataFrame)prepareFrameMethod.Invoke(sendDataFrameBuilder, new object[] { settings });
         _wasMeasurementReadyNotificationSend = false;
         if (_isProcedureInProgress)
         {
@@ -192,8 +189,6 @@ namespace PATDataLink.CommunicationHandlers.Procedures
         return;
       }
 
-      SendDataFrameBuilder sendDataFrameBuilder = new SendDataFrameBuilder();
-
       switch (_procedureStage)
       {
         case ProcedureStage.Unknown:
@@ -229,7 +224,7 @@ namespace PATDataLink.CommunicationHandlers.Procedures
         case ProcedureStage.StartingMeasurementFinished:
           if (_isAborting)
           {
-            SecondStage();
+            SendResult();
           }
           else
           {
@@ -243,7 +238,7 @@ namespace PATDataLink.CommunicationHandlers.Procedures
         case ProcedureStage.CheckingDataAvailabilityInitiated:
           if (_isAborting)
           {
-            SecondStage();
+            SendResult();
           }
           else
           {
@@ -266,7 +261,7 @@ namespace PATDataLink.CommunicationHandlers.Procedures
         case ProcedureStage.ReceivingDataInitiated:
           if (_isAborting)
           {
-            SecondStage();
+            SendResult();
           }
           else
           {
@@ -281,7 +276,7 @@ namespace PATDataLink.CommunicationHandlers.Procedures
           break;
 
         case ProcedureStage.EndingMeasurementFinished:
-          SecondStage();
+          SendResult();
           break;
 
         case ProcedureStage.EndingMeasurementInitiated:
@@ -298,7 +293,7 @@ namespace PATDataLink.CommunicationHandlers.Procedures
     /// <summary>
     /// Finishes the measurement and reports results or abort, then returns to periodic status checking.
     /// </summary>
-    private void SecondStage()
+    private void SendResult()
     {
       ResultEventArgs resultEventArgs = new ResultEventArgs(_measurementType);
       resultEventArgs.Parameters = _lastMeasurementResult;
@@ -349,7 +344,7 @@ namespace PATDataLink.CommunicationHandlers.Procedures
 
               _procedureStage = ProcedureStage.CheckingStatusPeriodically;
             }
-            else if (statusMeasurementTypeValue == (int)CommunicationHandler.MeasurementType.MonitorMode && statusProcessStatusValue < 14)
+            else if (statusMeasurementTypeValue == (int)CommunicationHandler.MeasurementType.MonitorMode && statusProcessStatusValue < (int)CommunicationHandler.MeterMonitorStatus.START_TEST_VALID_LNSWAP)
             {
               SetMeterMonitorStatusError((CommunicationHandler.MeterMonitorStatus)statusProcessStatusValue);
               _procedureStage = ProcedureStage.Unknown;
@@ -424,7 +419,7 @@ namespace PATDataLink.CommunicationHandlers.Procedures
               }
               TriggerProcedureStage(400);
             }
-            else if ((statusProcessValue == 4) && _triggerMeasurementStart && !_forcePrepareMeasurementCommand)
+            else if ((statusProcessValue == (int)MeterProcessStatus.FUNC_READY) && _triggerMeasurementStart && !_forcePrepareMeasurementCommand)
             {
               _triggerMeasurementStart = false;
               if (_isAborting)
@@ -439,7 +434,7 @@ namespace PATDataLink.CommunicationHandlers.Procedures
                 TriggerProcedureStage(300);
               }
             }
-            else if ((statusProcessValue == 4) && !_wasMeasurementReadyNotificationSend)
+            else if ((statusProcessValue == (int)MeterProcessStatus.FUNC_READY) && !_wasMeasurementReadyNotificationSend)
             {
               _wasMeasurementReadyNotificationSend = true;
               TriggerErrorStatusUpdate(new ProcedureErrorEventArgs(ProcedureErrorEventArgs.ProcedureErrorType.NoErrors));
@@ -499,7 +494,7 @@ namespace PATDataLink.CommunicationHandlers.Procedures
               TriggerProcedureStage(500);
             }
             //Check for interrupt
-            else if (_isProcedureStarted && !statusDataAvailableValue && statusProcessValue != 7 && statusProcessValue != 5)
+            else if (_isProcedureStarted && !statusDataAvailableValue && statusProcessValue != (int)MeterProcessStatus.FUNC_STARTED && statusProcessValue != (int)MeterProcessStatus.FUNC_STARTING)
             {
               _procedureStage = ProcedureStage.CheckingStatusPeriodically;
               SetProcedureError(ProcedureErrorEventArgs.ProcedureErrorType.ProcedureInterrupted);
