@@ -131,7 +131,7 @@ namespace PATDataLink.CommunicationHandlers.Procedures
                     TriggerProcedureStage(100);
                 }
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 Dispose();
                 _isProcedureInProgress = false;
@@ -170,7 +170,7 @@ namespace PATDataLink.CommunicationHandlers.Procedures
                     TriggerProcedureStage(100);
                 }
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 Dispose();
                 _isProcedureInProgress = false;
@@ -216,17 +216,17 @@ namespace PATDataLink.CommunicationHandlers.Procedures
                 return;
             byte[] statusResponse = new byte[4];
             byte[] measurementResponse = new byte[26];
-            RCDParser _parser = new RCDParser();
+            RCDParser rcdParser = new RCDParser();
             List<Result> results = new List<Result>();
             int i = 0;
             while (i + 3 < len)
             {
                 _dataBuffer.CopyTo(0, statusResponse, 0, 4);
-                if (_parser.IsRCDStatusResponse(statusResponse))
+                if (rcdParser.IsRCDStatusResponse(statusResponse))
                 {
                     _dataBuffer.RemoveRange(0, 4);
 
-                    results = _parser.ParseRCDIECStatusResponse(statusResponse);
+                    results = rcdParser.ParseRCDIECStatusResponse(statusResponse);
                     HandleStatusResponse(results);
                     i += 4;
                 }
@@ -239,16 +239,16 @@ namespace PATDataLink.CommunicationHandlers.Procedures
                     _dataBuffer.RemoveRange(0, 26);
                     i += 26;
 
-                    if (_parser.IsMeasurementResponse(measurementResponse))
+                    if (rcdParser.IsMeasurementResponse(measurementResponse))
                     {
                         if (_settings.Mode == RCDIECSettings.RCDIECMode.UbRe)
                         {
-                            results = _parser.ParseUbReIECMeasurementResponse(measurementResponse);
+                            results = rcdParser.ParseUbReIECMeasurementResponse(measurementResponse);
                             HandleUbReMeasurementResponse(results);
                         }
                         else
                         {
-                            results = _parser.ParseIaTaIECMeasurementResponse(measurementResponse);
+                            results = rcdParser.ParseIaTaIECMeasurementResponse(measurementResponse);
                             HandleIaTaMeasurementResponse(results);
                         }
                     }
@@ -267,7 +267,7 @@ namespace PATDataLink.CommunicationHandlers.Procedures
                     _rcdTimeoutTimer.Reset();
                 }
 
-                if (statusError == 1)
+                if (statusError == (int)UbReRCDIECError.E01_Aborted)
                 {
                     _isProcedureStarted = false;
                     _isProcedureInProgress = false;
@@ -386,7 +386,6 @@ namespace PATDataLink.CommunicationHandlers.Procedures
                 _isDisposing = false;
                 return;
             }
-            PATDataLink.MessageFrames.SendFrames.SendDataFrameBuilder _frameBuilder = new PATDataLink.MessageFrames.SendFrames.SendDataFrameBuilder();
             switch (_procedureStage)
             {
                 case ProcedureStage.Unknown:
@@ -560,7 +559,7 @@ namespace PATDataLink.CommunicationHandlers.Procedures
         protected override void OnSerialPortDataFrameReceived(object sender, PATSerialPortFrameEventArgs e)
         {
             Logger.LogInfo("        RCD(R) -  " + _procedureStage.ToString());
-            if (_isAborting && ((int)_procedureStage < 11) && _isProcedureInProgress)
+            if (_isAborting && (_procedureStage < ProcedureStage.StartingMeasurementInitiated) && _isProcedureInProgress)
             {
                 if (_triggerMeasurementStart)
                 {
@@ -598,7 +597,7 @@ namespace PATDataLink.CommunicationHandlers.Procedures
                         int processStatus = (int)GetResult(results, Parameter.Status_ProcessStatus).Value;
                         bool isNewMeasurementAvailable = (bool)GetResult(results, Parameter.Status_IsNewMeasurementAvailable).Value;
 
-                        if (measurementType != 0)
+                        if (measurementType != (int)CommunicationHandler.MeasurementType.MonitorMode)
                         {
                             _retransmissionCounter = 0;
                             _procedureStage = ProcedureStage.CheckingStatusPeriodically;
@@ -607,9 +606,9 @@ namespace PATDataLink.CommunicationHandlers.Procedures
                             //all ok, measurement mode not ready, prepare to start
                             break;
                         }
-                        if (measurementType == 0)
+                        if (measurementType == (int)CommunicationHandler.MeasurementType.MonitorMode)
                         {
-                            if (errorNumber != (int)UbReRCDIECError.NoErrors)
+                            if (errorNumber != (int)CommunicationHandler.MeterInternalErrorType.NoErrors)
                             {
                                 _retransmissionCounter = 0;
                                 _procedureStage = ProcedureStage.Unknown;
@@ -618,7 +617,7 @@ namespace PATDataLink.CommunicationHandlers.Procedures
                                 break;
                             }
 
-                            if (processStatus < 14)
+                            if (processStatus < (int)CommunicationHandler.MeterMonitorStatus.START_TEST_VALID_LNSWAP)
                             {
                                 _retransmissionCounter++;
                                 _procedureStage = ProcedureStage.Unknown;
@@ -696,9 +695,9 @@ namespace PATDataLink.CommunicationHandlers.Procedures
                             SetProcedureError(ProcedureErrorEventArgs.ProcedureErrorType.IncorrectStartupMeasurementType);
                             break;
                         }
-                        if (measurementType == 0)
+                        if (measurementType == (int)CommunicationHandler.MeasurementType.MonitorMode)
                         {
-                            if (errorNumber != (int)UbReRCDIECError.NoErrors)
+                            if (errorNumber != (int)CommunicationHandler.MeterInternalErrorType.NoErrors)
                             {
                                 _retransmissionCounter = 0;
                                 _procedureStage = ProcedureStage.Unknown;
@@ -707,7 +706,7 @@ namespace PATDataLink.CommunicationHandlers.Procedures
                                 break;
                             }
 
-                            if (processStatus < 14)
+                            if (processStatus < (int)CommunicationHandler.MeterMonitorStatus.START_TEST_VALID_LNSWAP)
                             {
                                 _retransmissionCounter++;
                                 _procedureStage = ProcedureStage.Unknown;
@@ -739,7 +738,7 @@ namespace PATDataLink.CommunicationHandlers.Procedures
                             }
                         }
 
-                        if (errorNumber != (int)UbReRCDIECError.NoErrors)
+                        if (errorNumber != (int)CommunicationHandler.MeterInternalErrorType.NoErrors)
                         {
                             _isProcedureInProgress = false;
                             _retransmissionCounter = 0;
@@ -753,14 +752,14 @@ namespace PATDataLink.CommunicationHandlers.Procedures
                             break;
                         }
 
-                        if (processStatus == 2)
+                        if (processStatus == (int)MeterProcessStatus.FUNC_INITING)
                         {
                             _retransmissionCounter++;
                             SetProcedureError(ProcedureErrorEventArgs.ProcedureErrorType.NoErrors);
                             TriggerProcedureStage(500);
                             break;
                         }
-                        if (processStatus == 3)
+                        if (processStatus == (int)MeterProcessStatus.FUNC_INIT_ERROR)
                         {
                             if (isNewMeasurementAvailable)
                             {
@@ -775,7 +774,7 @@ namespace PATDataLink.CommunicationHandlers.Procedures
                                 break;
                             }
                         }
-                        if (processStatus == 4)
+                        if (processStatus == (int)MeterProcessStatus.FUNC_READY)
                         {
                             //ready to start
                             if (_triggerMeasurementStart && !_forcePrepareMeasurementCommand)
@@ -845,7 +844,7 @@ namespace PATDataLink.CommunicationHandlers.Procedures
                     if (!_parser.IsNotAcknowledge(e.Data))
                     {
                         _procedureStage = ProcedureStage.RetrievingAdditionalErrorInformationFinished;
-                        RCDParser parser = new RCDParser(); ProcedureErrorEventArgs.ProcedureErrorType initError = parser.ParseRCDIECInitError(e.Data);
+                        ProcedureErrorEventArgs.ProcedureErrorType initError = new RCDParser().ParseRCDIECInitError(e.Data);
                         if (initError == ProcedureErrorEventArgs.ProcedureErrorType.RCDIEC_CheckError0_NoErrors)
                         {
                             SetProcedureError(ProcedureErrorEventArgs.ProcedureErrorType.NoErrors);

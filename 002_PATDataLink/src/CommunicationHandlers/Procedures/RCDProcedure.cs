@@ -215,17 +215,17 @@ namespace PATDataLink.CommunicationHandlers.Procedures
                 return;
             byte[] statusResponse = new byte[4];
             byte[] measurementResponse = new byte[26];
-            RCDParser _parser = new RCDParser();
+            RCDParser rcdParser = new RCDParser();
             List<Result> results = new List<Result>();
             int i = 0;
             while (i + 3 < len)
             {
                 _dataBuffer.CopyTo(0, statusResponse, 0, 4);
-                if (_parser.IsRCDStatusResponse(statusResponse))
+                if (rcdParser.IsRCDStatusResponse(statusResponse))
                 {
                     _dataBuffer.RemoveRange(0, 4);
 
-                    results = _parser.ParseRCDStatusResponse(statusResponse);
+                    results = rcdParser.ParseRCDStatusResponse(statusResponse);
                     HandleStatusResponse(results);
                     i += 4;
                 }
@@ -238,16 +238,16 @@ namespace PATDataLink.CommunicationHandlers.Procedures
                     _dataBuffer.RemoveRange(0, 26);
                     i += 26;
 
-                    if (_parser.IsMeasurementResponse(measurementResponse))
+                    if (rcdParser.IsMeasurementResponse(measurementResponse))
                     {
                         if (_settings.Mode == RCDSettings.RCDMode.UbRe)
                         {
-                            results = _parser.ParseUbReMeasurementResponse(measurementResponse);
+                            results = rcdParser.ParseUbReMeasurementResponse(measurementResponse);
                             HandleUbReMeasurementResponse(results);
                         }
                         else
                         {
-                            results = _parser.ParseIaTaMeasurementResponse(measurementResponse);
+                            results = rcdParser.ParseIaTaMeasurementResponse(measurementResponse);
                             HandleIaTaMeasurementResponse(results);
                         }
                     }
@@ -266,7 +266,7 @@ namespace PATDataLink.CommunicationHandlers.Procedures
                     _rcdTimeoutTimer.Reset();
                 }
 
-                if (statusError == 1)
+                if (statusError == (int)UbReRCDError.E01_Aborted)
                 {
                     _isProcedureStarted = false;
                     _isProcedureInProgress = false;
@@ -385,7 +385,6 @@ namespace PATDataLink.CommunicationHandlers.Procedures
                 _isDisposing = false;
                 return;
             }
-            PATDataLink.MessageFrames.SendFrames.SendDataFrameBuilder _frameBuilder = new PATDataLink.MessageFrames.SendFrames.SendDataFrameBuilder();
             switch (_procedureStage)
             {
                 case ProcedureStage.Unknown:
@@ -559,7 +558,7 @@ namespace PATDataLink.CommunicationHandlers.Procedures
         protected override void OnSerialPortDataFrameReceived(object sender, PATSerialPortFrameEventArgs e)
         {
             Logger.LogInfo("        RCD(R) -  " + _procedureStage.ToString());
-            if (_isAborting && ((int)_procedureStage < 11) && _isProcedureInProgress)
+            if (_isAborting && (_procedureStage < ProcedureStage.StartingMeasurementInitiated) && _isProcedureInProgress)
             {
                 if (_triggerMeasurementStart)
                 {
@@ -597,7 +596,7 @@ namespace PATDataLink.CommunicationHandlers.Procedures
                         int processStatus = (int)GetResult(results, Parameter.Status_ProcessStatus).Value;
                         bool isNewMeasurementAvailable = (bool)GetResult(results, Parameter.Status_IsNewMeasurementAvailable).Value;
 
-                        if (measurementType != 0)
+                        if (measurementType != (int)CommunicationHandler.MeasurementType.MonitorMode)
                         {
                             _retransmissionCounter = 0;
                             _procedureStage = ProcedureStage.CheckingStatusPeriodically;
@@ -606,9 +605,9 @@ namespace PATDataLink.CommunicationHandlers.Procedures
                             //all ok, measurement mode not ready, prepare to start
                             break;
                         }
-                        if (measurementType == 0)
+                        if (measurementType == (int)CommunicationHandler.MeasurementType.MonitorMode)
                         {
-                            if (errorNumber != (int)UbReRCDError.NoErrors)
+                            if (errorNumber != (int)CommunicationHandler.MeterInternalErrorType.NoErrors)
                             {
                                 _retransmissionCounter = 0;
                                 _procedureStage = ProcedureStage.Unknown;
@@ -617,7 +616,7 @@ namespace PATDataLink.CommunicationHandlers.Procedures
                                 break;
                             }
 
-                            if (processStatus < 14)
+                            if (processStatus < (int)CommunicationHandler.MeterMonitorStatus.START_TEST_VALID_LNSWAP)
                             {
                                 _retransmissionCounter++;
                                 _procedureStage = ProcedureStage.Unknown;
@@ -695,9 +694,9 @@ namespace PATDataLink.CommunicationHandlers.Procedures
                             SetProcedureError(ProcedureErrorEventArgs.ProcedureErrorType.IncorrectStartupMeasurementType);
                             break;
                         }
-                        if (measurementType == 0)
+                        if (measurementType == (int)CommunicationHandler.MeasurementType.MonitorMode)
                         {
-                            if (errorNumber != (int)UbReRCDError.NoErrors)
+                            if (errorNumber != (int)CommunicationHandler.MeterInternalErrorType.NoErrors)
                             {
                                 _retransmissionCounter = 0;
                                 _procedureStage = ProcedureStage.Unknown;
@@ -706,7 +705,7 @@ namespace PATDataLink.CommunicationHandlers.Procedures
                                 break;
                             }
 
-                            if (processStatus < 14)
+                            if (processStatus < (int)CommunicationHandler.MeterMonitorStatus.START_TEST_VALID_LNSWAP)
                             {
                                 _retransmissionCounter++;
                                 _procedureStage = ProcedureStage.Unknown;
@@ -738,7 +737,7 @@ namespace PATDataLink.CommunicationHandlers.Procedures
                             }
                         }
 
-                        if (errorNumber != (int)UbReRCDError.NoErrors)
+                        if (errorNumber != (int)CommunicationHandler.MeterInternalErrorType.NoErrors)
                         {
                             _isProcedureInProgress = false;
                             _retransmissionCounter = 0;
@@ -752,14 +751,14 @@ namespace PATDataLink.CommunicationHandlers.Procedures
                             break;
                         }
 
-                        if (processStatus == 2)
+                        if (processStatus == (int)MeterProcessStatus.FUNC_INITING)
                         {
                             _retransmissionCounter++;
                             SetProcedureError(ProcedureErrorEventArgs.ProcedureErrorType.NoErrors);
                             TriggerProcedureStage(500);
                             break;
                         }
-                        if (processStatus == 3)
+                        if (processStatus == (int)MeterProcessStatus.FUNC_INIT_ERROR)
                         {
                             if (isNewMeasurementAvailable)
                             {
@@ -774,7 +773,7 @@ namespace PATDataLink.CommunicationHandlers.Procedures
                                 break;
                             }
                         }
-                        if (processStatus == 4)
+                        if (processStatus == (int)MeterProcessStatus.FUNC_READY)
                         {
                             //ready to start
                             if (_triggerMeasurementStart && !_forcePrepareMeasurementCommand)
@@ -844,7 +843,7 @@ namespace PATDataLink.CommunicationHandlers.Procedures
                     if (!_parser.IsNotAcknowledge(e.Data))
                     {
                         _procedureStage = ProcedureStage.RetrievingAdditionalErrorInformationFinished;
-                        RCDParser parser = new RCDParser(); ProcedureErrorEventArgs.ProcedureErrorType initError = parser.ParseRCDInitError(e.Data);
+                        ProcedureErrorEventArgs.ProcedureErrorType initError = new RCDParser().ParseRCDInitError(e.Data);
                         if (initError == ProcedureErrorEventArgs.ProcedureErrorType.RCD_CheckError0_NoErrors)
                         {
                             SetProcedureError(ProcedureErrorEventArgs.ProcedureErrorType.NoErrors);

@@ -235,7 +235,7 @@ namespace PATDataLink.CommunicationHandlers.Procedures {
                     // Send data package via "Update Package" message  
                     _frameHandler = new SendFrameHandler(FrameType.UpdatePackage);
 
-                    //Reading next 512 bytes of HEX file and preparing HEX File Binary Update Message (in DataMessageBuilder)
+                    //Reading next 512 bytes of HEX file and preparing HEX File Binary Update Message (in SendDataFrameBuilder)
                     _hexFileStream.Read(_hexFileBuffer, 0, _hexFileBuffer.Length); // ==> For RX-30x in Update mode, packages are using 512 byte blocks (_hexFileBuffer)
                     //Counting sent packages --> Meter requires 249 packages to proceed further (there is a few seconds delay which device uses to write into Flash memory).
                     _packagesCounter++;
@@ -310,7 +310,7 @@ namespace PATDataLink.CommunicationHandlers.Procedures {
 
                     // Not in update mode
                     // Change to update mode
-                    if (meterMode != 3)
+                    if (meterMode != (int)CommunicationHandler.MeterMode.SoftwareUpdate)
                     {
                         _procedureStage = ProcedureStage.MeterModeChangeRequired;
                         TriggerProcedureStage(200);
@@ -336,7 +336,7 @@ namespace PATDataLink.CommunicationHandlers.Procedures {
                     processStatus = (int)GetResult(resultList, Parameter.Status_ProcessStatus).Value;
 
                     // Meter is not in the update mode
-                    if (meterMode != 3)
+                    if (meterMode != (int)CommunicationHandler.MeterMode.SoftwareUpdate)
                     {
                         RaiseProcedureError(ProcedureErrorEventArgs.ProcedureErrorType.Update_UpdateModeCouldNotBeAquired);
                         break;
