@@ -24,7 +24,6 @@ namespace PATDataLink.CommunicationHandlers.Procedures
             : base(serialPort,CommunicationHandler.MeasurementType.Unknown)
         {  
             _frameHandler = new SendFrameHandler(FrameType.VariableLength);
-            SendDataFrameBuilder _dfb = new SendDataFrameBuilder();
         }
 
         public override event EventHandler<ResultEventArgs> Completed;

@@ -14,8 +14,8 @@ namespace PATDataLink.CommunicationHandlers.Procedures
             : base(serialPort, CommunicationHandler.MeasurementType.Unknown)
         {
             _frameHandler = new SendFrameHandler(FrameType.SetDateTime);
-            SendDataFrameBuilder _dfb = new SendDataFrameBuilder();
-            _frameHandler.DataFrame = _dfb.SetDateTimeFrame(dateTime);
+            SendDataFrameBuilder dataFrameBuilder = new SendDataFrameBuilder();
+            _frameHandler.DataFrame = dataFrameBuilder.SetDateTimeFrame(dateTime);
         }
 
         public override event EventHandler<ResultEventArgs> Completed;

@@ -444,17 +444,17 @@ namespace PATDataLink.MessageFrames.SendFrames
 			}
 			else
 			{
-				frame[3] = (byte)(0);
+				frame[3] = 0;
 			}
 
 			if (settings.Mode != RCDSettings.RCDMode.None)
 			{
-                byte[] testing = System.BitConverter.GetBytes(settings.ReUncorrected);
+                byte[] reUncorrectedBytes = System.BitConverter.GetBytes(settings.ReUncorrected);
 
-				frame[5] = testing[0];
-				frame[6] = testing[1];
-                frame[7] = testing[2];
-                frame[8] = testing[3];
+				frame[5] = reUncorrectedBytes[0];
+				frame[6] = reUncorrectedBytes[1];
+                frame[7] = reUncorrectedBytes[2];
+                frame[8] = reUncorrectedBytes[3];
 			}
 			else
 			{
@@ -535,17 +535,17 @@ namespace PATDataLink.MessageFrames.SendFrames
 			}
 			else
 			{
-				frame[3] |= (byte)(0);
+				frame[3] |= 0;
 			}
 
 			if (settings.Mode != RCDIECSettings.RCDIECMode.None)
 			{
-                byte[] testing = System.BitConverter.GetBytes(settings.ReUncorrected);
+                byte[] reUncorrectedBytes = System.BitConverter.GetBytes(settings.ReUncorrected);
 
-				frame[5] = testing[0];
-				frame[6] = testing[1];
-				frame[7] = testing[2];
-				frame[8] = testing[3];
+				frame[5] = reUncorrectedBytes[0];
+				frame[6] = reUncorrectedBytes[1];
+				frame[7] = reUncorrectedBytes[2];
+				frame[8] = reUncorrectedBytes[3];
 			}
 			else
 			{
@@ -651,7 +651,7 @@ namespace PATDataLink.MessageFrames.SendFrames
 			frame[0] = System.Convert.ToByte('P');
 			frame[1] = System.Convert.ToByte(1);
 			frame[2] = System.Convert.ToByte(255); // Not used
-			frame[3] = System.Convert.ToByte(0x02);; // N/C
+			frame[3] = System.Convert.ToByte(0x02); // N/C
 			frame[4] = System.Convert.ToByte(0);
 			frame[5] = System.Convert.ToByte(255);
 			frame[6] = System.Convert.ToByte(255);
