@@ -1,4 +1,5 @@
 using System;
+using System.Diagnostics;
 using System.Globalization;
 using System.IO;
 using System.Threading;
@@ -108,6 +109,21 @@ namespace Tests
 		}
 
 		[Fact]
+		public void MeterJobThatFailsExitsWithOne()
+		{
+			string bin = AppDomain.CurrentDomain.BaseDirectory;
+			File.Copy(Path.Combine(bin, "HostRemote.exe"), Path.Combine(_folder, "HostRemote.exe"));
+			File.Copy(Path.Combine(bin, "PATDataLink.dll"), Path.Combine(_folder, "PATDataLink.dll"));
+			File.WriteAllText(Path.Combine(_folder, "HostRemote.exe.config"), File.ReadAllText(Path.Combine(bin, "HostRemote.exe.config")).Replace("/tmp/patmeter.link", Path.Combine(_folder, "link")));
+
+			Process process = Process.Start(new ProcessStartInfo("mono", Path.Combine(_folder, "HostRemote.exe") + " version") { UseShellExecute = false, RedirectStandardOutput = true });
+			Assert.Equal("ComError_SerialPortCouldNotBeOpened", process.StandardOutput.ReadLine());
+			process.WaitForExit();
+
+			Assert.Equal(1, process.ExitCode);
+		}
+
+		[Fact]
 		public void BatteryStatusComesFromTheDevice()
 		{
 			bool acConnect;
@@ -140,7 +156,7 @@ namespace Tests
 			try
 			{
 				Assert.True(PowerModel.DC_Enable);
-				Assert.Equal(60, PowerModel.lastBatteryPercent);
+				Assert.Equal(80, PowerModel.lastBatteryPercent);
 				PowerModel.Lock_AC_as_OFF = true;
 				Assert.False(PowerModel.DC_Enable);
 			}

@@ -20,6 +20,7 @@ namespace Pomocnicze
 
 		private static Form _form;
 		private static CommunicationHandler _handler;
+		private static int _exitCode;
 
 		[STAThread]
 		static int Main(string[] args)
@@ -50,11 +51,11 @@ namespace Pomocnicze
 			_handler = new CommunicationHandler(_form, xmlConfiguration.DataLinkSettings);
 			_handler.ProcedureStatusUpdate += (sender, e) => Print(e.Parameters);
 			_handler.ProcedureCompleted += (sender, e) => { Print(e.Parameters); Close(); };
-			_handler.ProcedureError += (sender, e) => { Console.WriteLine(e.ErrorType); Close(); };
+			_handler.ProcedureError += (sender, e) => { Console.WriteLine(e.ErrorType); _exitCode = 1; Close(); };
 			_form.Shown += (sender, e) => meterJob(_handler);
 			Application.Run(_form);
 			_handler.Dispose();
-			return 0;
+			return _exitCode;
 		}
 
 		/// <summary>

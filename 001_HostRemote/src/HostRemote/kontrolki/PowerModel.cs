@@ -186,7 +186,7 @@ namespace Pomocnicze
                 SYSTEM_POWER_STATUS_EX2 ps = new SYSTEM_POWER_STATUS_EX2();
                 if ((uint)System.Runtime.InteropServices.Marshal.SizeOf(ps) == PowerModel.GetSystemPowerStatusEx2(ps, (uint)System.Runtime.InteropServices.Marshal.SizeOf(ps), false))
                 {
-                    lastBatteryPercent = ps.BackupBatteryLifePercent;
+                    lastBatteryPercent = ps.BatteryLifePercent;
                     return ((PowerModel.ACLineStatus)ps.ACLineStatus == PowerModel.ACLineStatus.Online);
                 }
                 else return false;
