@@ -28,7 +28,7 @@ namespace Tests
         private readonly Form _form = new Form();
         private readonly BlockingCollection<Tuple<string, EventArgs>> _events = new BlockingCollection<Tuple<string, EventArgs>>();
 
-        public Meter(string readings, string portName = null)
+        public Meter(string readings, string portName = null, string stopBits = "One")
         {
             Directory.CreateDirectory(Folder);
             string link = Path.Combine(Folder, "link");
@@ -45,7 +45,7 @@ namespace Tests
                 Thread.Sleep(20);
             }
 
-            Handler = new CommunicationHandler(_form, new DataLinkSettings { PortName = portName ?? link, BaudRate = "115200", Parity = "None", DataBits = "8", StopBits = "One" });
+            Handler = new CommunicationHandler(_form, new DataLinkSettings { PortName = portName ?? link, BaudRate = "115200", Parity = "None", DataBits = "8", StopBits = stopBits });
             Handler.ProcedureCompleted += (sender, e) => _events.Add(Tuple.Create("Completed", (EventArgs)e));
             Handler.ProcedureStatusUpdate += (sender, e) => _events.Add(Tuple.Create("StatusUpdate", (EventArgs)e));
             Handler.ProcedureError += (sender, e) =>

@@ -1,4 +1,5 @@
 using System;
+using System.Diagnostics;
 using System.Globalization;
 using System.IO;
 using System.Linq;
@@ -194,9 +195,11 @@ namespace Tests
         {
             using (Meter meter = new Meter(Readings))
             {
+                Stopwatch stopwatch = Stopwatch.StartNew();
                 meter.Handler.PrepareMeasurement(new IECSettings());
                 meter.Handler.StartMeasurement();
                 ResultEventArgs e = meter.Completed();
+                Assert.True(stopwatch.ElapsedMilliseconds >= 3000, "the stages wait the 300-500 ms that each asks for");
                 Assert.Equal(new object[] { 1f, 2f }, meter.Updates.Select(u => Meter.Value(u, Parameter.IEC_Step)));
                 Assert.Equal(3f, Meter.Value(e, Parameter.IEC_Step));
                 Assert.Equal(0f, Meter.Value(e, Parameter.IEC_IEC));
@@ -227,6 +230,9 @@ namespace Tests
                 {
                     Assert.Equal(float.Parse(pairs[i + 1], CultureInfo.InvariantCulture), Meter.Value(e, (Parameter)Enum.Parse(typeof(Parameter), pairs[i])));
                 }
+                Stopwatch stopwatch = Stopwatch.StartNew();
+                meter.Handler.StartRequestVersionProcedure();
+                Assert.True(stopwatch.ElapsedMilliseconds < 1000, "the measurement lets go of the meter without waiting out its dispose timeout");
             }
         }
 
@@ -303,6 +309,16 @@ namespace Tests
         }
 
         [Fact]
+        public void StopBitsNoneOpensThePortWithOneStopBit()
+        {
+            using (Meter meter = new Meter(Readings, null, "None"))
+            {
+                meter.Handler.StartRequestVersionProcedure();
+                Assert.Equal("PAT", Meter.Value(meter.Completed(), Parameter.Version_MeterName));
+            }
+        }
+
+        [Fact]
         public void NoMeterAnswering()
         {
             using (Meter meter = new Meter(Readings))
@@ -365,6 +381,17 @@ namespace Tests
             {
                 meter.Handler.StartUpdateProcedure(new UpdateConfig { InfoFilePath = Path.Combine(meter.Folder, "none.inf"), HexFilePath = Path.Combine(meter.Folder, "none.hex") });
                 Assert.Equal(ErrorType.Update_FileMissing, meter.Error());
+            }
+        }
+
+        [Fact]
+        public void UpdateRefusedByTheMeterSendsNoPackage()
+        {
+            using (Meter meter = new Meter(Readings + "NACK V\n"))
+            {
+                meter.Handler.StartUpdateProcedure(Firmware(meter, true));
+                Assert.Equal(ErrorType.Update_UpdateModeCouldNotBeAquired, meter.Error());
+                Assert.Empty(meter.Updates);
             }
         }
 

@@ -51,7 +51,8 @@ namespace PATDataLink.Config
                     }
                 case "None":
                     {
-                        serialPort.StopBits = StopBits.None;
+                        // SerialPort refuses StopBits.None; a character on a serial line always ends with a stop bit
+                        serialPort.StopBits = StopBits.One;
                         break;
                     }
                 default:

@@ -19,11 +19,17 @@ namespace PATDataLink.CommunicationHandlers.Parsers
         {
                 List<Result> parameters = new List<Result>();
 
-                FileStream fileStream = new FileStream(filePath, FileMode.Open);
+                FileStream fileStream = new FileStream(filePath, FileMode.Open, FileAccess.Read);
                 byte[] fileData = new byte[19];
 
-                fileStream.Read(fileData, 0, 19);
-                fileStream.Close();
+                try
+                {
+                    fileStream.Read(fileData, 0, 19);
+                }
+                finally
+                {
+                    fileStream.Close();
+                }
 
                 string meterName, patNumber, firmware;
 

@@ -58,8 +58,7 @@ namespace PATDataLink.CommunicationHandlers.Procedures
 
             if (_procedureStageDelay != null)
             {
-                _procedureStageDelay.TimerElapsed -= OnProcedureStageDelayTimerElapsed;
-                _procedureStageDelay.Reset();
+                TriggerProcedureStage(0);
             }
 
             if (_periodicStatusUpdate != null)
@@ -72,6 +71,12 @@ namespace PATDataLink.CommunicationHandlers.Procedures
             {
                 _measurementTimer.TimerElapsed -= OnMeasurementTimerTimerElapsed;
                 _measurementTimer.Reset();
+            }
+
+            if (_measurementTimeoutTimer != null)
+            {
+                _measurementTimeoutTimer.TimerElapsed -= OnMeasurementTimerTimerElapsed;
+                _measurementTimeoutTimer.Reset();
             }
 
             _disposedManualResetEvent.WaitOne(1000, false);

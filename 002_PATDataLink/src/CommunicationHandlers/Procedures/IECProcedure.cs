@@ -196,7 +196,7 @@ namespace PATDataLink.CommunicationHandlers.Procedures
                 _procedureStageDelay.Reset();
             }
 
-            _procedureStageDelay = new TimerHandler(100, -1);
+            _procedureStageDelay = new TimerHandler(delayInMiliseconds, -1);
             _procedureStageDelay.TimerElapsed += OnProcedureStageDelayTimerElapsed;
             _procedureStageDelay.Start();
         }

@@ -504,7 +504,6 @@ namespace PATDataLink.CommunicationHandlers.Procedures
                     if (_isRetransmitting)
                     {
                         _isRetransmitting = false;
-                        _retransmissionCounter++;
                         _procedureStage = ProcedureStage.CheckingStatusPeriodically;
                         goto case ProcedureStage.CheckingStatusPeriodically;
                     }

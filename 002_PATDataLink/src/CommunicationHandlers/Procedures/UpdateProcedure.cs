@@ -133,12 +133,12 @@ namespace PATDataLink.CommunicationHandlers.Procedures {
                 return;
             }
 
-            FileStream infoFileStream = new FileStream(_updateConfig.InfoFilePath, FileMode.Open);
+            FileStream infoFileStream = new FileStream(_updateConfig.InfoFilePath, FileMode.Open, FileAccess.Read);
             if (_hexFileStream != null)
             {
                 _hexFileStream.Close();
             }
-            _hexFileStream = new FileStream(_updateConfig.HexFilePath, FileMode.Open);
+            _hexFileStream = new FileStream(_updateConfig.HexFilePath, FileMode.Open, FileAccess.Read);
             if ((infoFileStream.Length != 19)
                 || (_hexFileStream.Length != 127488))
             {
@@ -152,11 +152,17 @@ namespace PATDataLink.CommunicationHandlers.Procedures {
             _packagesCounter = 0;
 
             //Got Info file CRC
-            infoFileStream.Read(infoFileBuffer, 0, 19);
+            try
+            {
+                infoFileStream.Read(infoFileBuffer, 0, 19);
+            }
+            finally
+            {
+                infoFileStream.Close();
+            }
             _infoFileCRCBytes = new byte[2];
             _infoFileCRCBytes[0] = infoFileBuffer[17];
             _infoFileCRCBytes[1] = infoFileBuffer[18];
-            infoFileStream.Close();
 
 
             // File validated, start communication
@@ -359,8 +365,14 @@ namespace PATDataLink.CommunicationHandlers.Procedures {
                     break;
 
                 case ProcedureStage.StartingMeasurementInitiated:
-                    _procedureStage = ProcedureStage.StartingMeasurementFinished;
-                    TriggerProcedureStage(200);
+                    if (_parser.IsAcknowledge(e.Data))
+                    {
+                        _procedureStage = ProcedureStage.StartingMeasurementFinished;
+                        TriggerProcedureStage(200);
+                        break;
+                    }
+
+                    RaiseProcedureError(ProcedureErrorEventArgs.ProcedureErrorType.Update_UpdateModeCouldNotBeAquired);
                     break;
 
                 case ProcedureStage.ReceivingDataInitiated:
